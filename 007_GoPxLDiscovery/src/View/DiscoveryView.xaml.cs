@@ -1,0 +1,30 @@
+using System;
+using System.Windows;
+using NLog;
+
+namespace GoPxLDiscovery.View
+{
+    public partial class DiscoveryView
+    {
+        public event OnIpModified IpModifiedEvent;
+        public event OnColumnHeaderClick ColumnHeaderClickEvent;
+
+        public DiscoveryView()
+        {
+            InitializeComponent();
+        }
+
+        // callback method from IpAddressControl:
+        private void OnIpAddressModifiedEvent(object sender, EventArgs e)
+        {
+            // Forwards the change from a child IpAddressControl. The sender is that control and e
+            // is null.
+            IpModifiedEvent?.Invoke(sender, e);
+        }
+
+        private void GridViewColumnHeaderOnClick(object sender, RoutedEventArgs e)
+        {
+            ColumnHeaderClickEvent?.Invoke(sender, e);
+        }
+    }
+}
