@@ -1,5 +1,6 @@
 using GoPxLNETCommon.Model;
 using MessagePack;
+using MessagePack.Resolvers;
 using NLog;
 using System;
 using System.Collections.Generic;
@@ -27,6 +28,9 @@ public class ServerConnection : IServerConnection
     private const string BackupPath = "/system/commands/archive";
     private const string RestorePath = "/system/commands/restore";
     private const string JobsPath = "/jobs";
+
+    private static readonly MessagePackSerializerOptions PackOptions = MessagePackSerializerOptions.Standard
+        .WithResolver(CompositeResolver.Create(GeneratedMessagePackResolver.Instance, StandardResolver.Instance));
 
     public void RestartDevice(string address, int port)
     {
@@ -56,7 +60,7 @@ public class ServerConnection : IServerConnection
             }
         };
         Request archiveRequest = new Request() { RequestId = nextRequestId, method = "call", args = new Args(), MsgPackMethod = "call", path = BackupPath, payload = contents };
-        var archiveRequestData = MessagePackSerializer.Serialize(archiveRequest);
+        var archiveRequestData = MessagePackSerializer.Serialize(archiveRequest, PackOptions);
         List<byte> requestDataPack = GetRequestData(ProtocolMode.MessagePack, archiveRequestData, archiveRequestData.Length);
         Logger.Info("Sending archive REST API command.");
         // Null means the connection or read failed.
@@ -72,7 +76,7 @@ public class ServerConnection : IServerConnection
                     var verifiedData = new byte[dataLength];
                     Array.Copy(responseData, verifiedStart, verifiedData, 0, dataLength);
                     // Returns only the archive bytes from the reply payload.
-                    return MessagePackSerializer.Deserialize<Reply>(verifiedData).payload.data; 
+                    return MessagePackSerializer.Deserialize<Reply>(verifiedData, PackOptions).payload.data; 
                 }
             }
             catch (Exception e)
@@ -92,7 +96,7 @@ public class ServerConnection : IServerConnection
             data = restoreData
         };
         RestoreRequest archiveRequest = new RestoreRequest() { RequestId = nextRequestId, method = "call", args = new Args(), MsgPackMethod = "call", path = RestorePath, payload = contents };
-        var archiveRequestData = MessagePackSerializer.Serialize(archiveRequest);
+        var archiveRequestData = MessagePackSerializer.Serialize(archiveRequest, PackOptions);
         List<byte> requestDataPack = GetRequestData(ProtocolMode.MessagePack, archiveRequestData, archiveRequestData.Length);
         Logger.Info("Sending restore REST API command.");
         // No reply is awaited, so success of the restore is not reported to the caller.

@@ -330,7 +330,7 @@ namespace GoPxLNETCommon.Model
         /// </summary>
         private void SendMessage(byte[] data)
         {
-            var endPoint = new IPEndPoint(IPAddress.Broadcast, ClassicDiscoveryPort);
+            var endPoint = new IPEndPoint(Defines.DiscoveryBroadcastAddress, ClassicDiscoveryPort);
 
             try
             {

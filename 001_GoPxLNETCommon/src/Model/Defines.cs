@@ -1,4 +1,6 @@
+using System.Configuration;
 using System.Linq;
+using System.Net;
 
 namespace GoPxLNETCommon.Model
 {
@@ -51,6 +53,13 @@ namespace GoPxLNETCommon.Model
         /// Base port for emulator instances.
         /// </summary>
         public const int EmulationBasePort = 4400;
+
+        /// <summary>
+        /// Where discovery messages are broadcast: the DiscoveryBroadcastAddress app setting, else
+        /// the limited broadcast address.
+        /// </summary>
+        public static IPAddress DiscoveryBroadcastAddress =>
+            IPAddress.Parse(ConfigurationManager.AppSettings["DiscoveryBroadcastAddress"] ?? IPAddress.Broadcast.ToString());
 
         #region Text
 

@@ -31,6 +31,15 @@ namespace GoPxLNETCommon.Model
             public ulong Length;
             public ulong MessageId;
             public ulong Signature;
+
+            public BroadcastHeader(ulong length, ulong messageId, ulong signature)
+            {
+                Length = length;
+                MessageId = messageId;
+                Signature = signature;
+            }
+
+            public byte[] ToByteArray() => GoStructUtils.ToByteArray(this);
         };
 
         public struct BroadcastReplyHeader

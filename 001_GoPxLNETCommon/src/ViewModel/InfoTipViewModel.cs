@@ -26,8 +26,7 @@ namespace GoPxLNETCommon.ViewModel
             set
             {
                 _tooltip = value;
-                // Only the TipVisibility change is raised, not TooltipText. A binding to
-                // TooltipText is therefore not told of the change.
+                OnPropertyChanged();
                 OnPropertyChanged(nameof(TipVisibility));
             }
         }

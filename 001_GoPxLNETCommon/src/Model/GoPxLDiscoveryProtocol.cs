@@ -15,7 +15,7 @@ namespace GoPxLNETCommon.Model;
 /// Discovery for the newer device generation: broadcasts to port 3320 from every IPv4 address that
 /// is up and collects announce replies that carry a JSON body.
 /// </summary>
-internal class GoPxLDiscoveryProto
+internal class GoPxLDiscoveryProtocol
 {
     
 	public const ulong GoPxLBroadcastSignature = 5501235246261685580UL;
@@ -32,7 +32,7 @@ internal class GoPxLDiscoveryProto
     
     private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
     
-    public List<DiscoveryInstance> GoPxLInstanceList() => _gopxlInstances;
+    public List<DiscoveryInstance> Instances() => _gopxlInstances;
     
 	public DiscoveryInstance? Instance(string ipAddress, uint webPort)
 	{
@@ -44,7 +44,7 @@ internal class GoPxLDiscoveryProto
 		// Each broadcast starts a fresh round, so replies from earlier rounds are dropped before
 		// the new request goes out.
 		_gopxlInstances.Clear();
-		byte[] data = new DiscoveryBroadcastHeader((ulong)Marshal.SizeOf(typeof(DiscoveryBroadcastHeader)), 1uL, GoPxLBroadcastSignature).ToByteArray();
+		byte[] data = new Discovery.BroadcastHeader((ulong)Marshal.SizeOf(typeof(Discovery.BroadcastHeader)), 1uL, GoPxLBroadcastSignature).ToByteArray();
 		try
 		{
 			SendMessage(data, dynamicPort);
@@ -66,9 +66,9 @@ internal class GoPxLDiscoveryProto
 			Gateway = instance.Gateway
 		};
 		string text = JsonSerializer.Serialize(ipMessage);
-		DiscoveryBroadcastHeader broadcastHeader = new DiscoveryBroadcastHeader
+		Discovery.BroadcastHeader broadcastHeader = new Discovery.BroadcastHeader
 		{
-			Length = (ulong)(Marshal.SizeOf(typeof(DiscoveryBroadcastHeader)) + text.Length),
+			Length = (ulong)(Marshal.SizeOf(typeof(Discovery.BroadcastHeader)) + text.Length),
 			MessageId = 3uL,
 			Signature = GoPxLBroadcastSignature
 		};
@@ -92,7 +92,7 @@ internal class GoPxLDiscoveryProto
 	private void SendMessage(byte[] data, int dynamicPort)
 	{
 		UdpClient udpClient = null;
-		IPEndPoint remoteEP = new IPEndPoint(IPAddress.Broadcast, 3320);
+		IPEndPoint remoteEP = new IPEndPoint(Defines.DiscoveryBroadcastAddress, 3320);
 		try
 		{
 			// Each usable local IPv4 address gets its own sender bound to it, so the broadcast
