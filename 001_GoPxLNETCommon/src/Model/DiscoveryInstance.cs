@@ -104,7 +104,7 @@ public class DiscoveryInstance
         HMIStatus = other.HMIStatus;
     }
 
-    public string ToString()
+    public override string ToString()
     {
         string text = DisplayName + " " + AppId + " " + DisplayAddress + " " + DisplayWebPort;
         text = text + " " + DisplayControlPort;
