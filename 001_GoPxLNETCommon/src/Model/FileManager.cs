@@ -924,6 +924,10 @@ namespace GoPxLNETCommon.Model
                 {
                     return FileSize.Giga;
                 }
+                if (size > HundredMegabyteSize)
+                {
+                    return FileSize.Hundreds;
+                }
                 if (size > MegabyteSize)
                 {
                     return FileSize.Mega;
@@ -1398,13 +1402,14 @@ namespace GoPxLNETCommon.Model
         /// <summary>
         /// Returned by GetFileSize. Each value means the size is above the matching constant below.
         /// </summary>
-        public enum FileSize { Byte, Kilo, Mega, Giga }
+        public enum FileSize { Byte, Kilo, Mega, Hundreds, Giga }
 
 
         // Sizes
         private const long ByteSize = 1;   // 1 * 8 = 8bits
         private const long KilobyteSize = 1024; // 1024 * 8 = 8192bits
         private const long MegabyteSize = 1048576; // 1024 * 1024 * 8 = 8388608bits
+        private const long HundredMegabyteSize = 104857600; // 100 * 1024 * 1024
         private const long GigabyteSize = 1073741824; // 1024 * 1024 * 1024 * 8 = 8589934592bits
     }
 
@@ -1415,7 +1420,7 @@ namespace GoPxLNETCommon.Model
         /// Wraps the icon's handle in a WPF bitmap at its own size, with an empty rect meaning the
         /// whole icon.
         /// </summary>
-        public static ImageSource ToImageSource(Icon icon)
+        public static ImageSource ToImageSource(this Icon icon)
         {
             ImageSource imageSource = Imaging.CreateBitmapSourceFromHIcon(
                 icon.Handle,

@@ -531,7 +531,7 @@ namespace GoPxLEmulator.ViewModel
                 Shutdown();
             };
 
-            _view.HomeEvent += (sender, e) => { IpAddress = _homeAddress; };
+            _view.HomeEvent += (sender, e) => { IpAddress = _homeAddress; OnPropertyChanged("Url"); };
 
             _view.RefreshEvent += (sender, e) => { OnRefresh(); };
 
@@ -541,7 +541,7 @@ namespace GoPxLEmulator.ViewModel
             // thread must stay free to dispatch the status and splash updates.
             _view.RestartEmulationEvent += (sender, e) => { new Thread(OnRestartEmulation).Start(); };
 
-            _view.InternalLogEvent += (sender, e) => { IpAddress = _homeAddress + "internalLog"; };
+            _view.InternalLogEvent += (sender, e) => { IpAddress = _homeAddress + "internalLog"; OnPropertyChanged("Url"); };
 
             _view.InfoEvent += (sender, e) =>
             {
@@ -735,7 +735,7 @@ namespace GoPxLEmulator.ViewModel
                 Thread.Sleep(tryWait);
                 // Startup is complete once every instance is Loading or Running. Data load is
                 // checked separately by WaitDataLoadCompletion.
-                if (!_instances.Any(s => s.Status != ServiceStatus.Loading && s.Status != ServiceStatus.Running))
+                if (!_instances.Any(s => s.Status != ServiceStatus.LoadingData && s.Status != ServiceStatus.Running))
                 {
                     break;
                 }
@@ -868,11 +868,11 @@ namespace GoPxLEmulator.ViewModel
             var queriedAppInfo = new List<EmulationInstance>();
             foreach (var instance in _instances)
             {
-                if (instance.Request == ServiceRequest.None || instance.Request == ServiceRequest.Normal)
+                if (instance.Request == ServiceRequest.None || instance.Request == ServiceRequest.GetStatus)
                 {
                     EmulationInstance infoInstance = new EmulationInstance(instance)
                     {
-                        Request = ServiceRequest.Normal
+                        Request = ServiceRequest.GetStatus
                     };
                     queriedAppInfo.Add(infoInstance);
                 }
@@ -960,7 +960,7 @@ namespace GoPxLEmulator.ViewModel
 
                 // An instance that errored while stopping will never report stopped. It is dropped
                 // from the stopping set so StopInstances does not wait for it until timeout.
-                if (instance.Status == ServiceStatus.Errored && stopping)
+                if (instance.Status == ServiceStatus.Error && stopping)
                 {
                     Logger.Debug("Updating erroneous instance " + instance.AppConfig.ApplicationId + ".");
                     lock (_stoppingInstanceLock)
