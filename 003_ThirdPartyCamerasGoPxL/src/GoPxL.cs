@@ -5,6 +5,7 @@ using Matrox.DesignAssistant.Core.Platforms.ThirdPartyCamera;
 using Matrox.DesignAssistant.Core.Utilities;
 using GoPxLSdk;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
@@ -513,11 +514,11 @@ namespace ThirdPartyCameras.GoPxL
             }
             if (objectName == "IpAddress")
             {
-                obj = _system.Address;
+                obj = _system?.Address;
             }
             if (objectName == "ControlPort")
             {
-                obj = _system.ControlPort;
+                obj = _system?.ControlPort;
             }
 
             return obj;

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using GoPxLSdk;
+using Matrox.DesignAssistant.Core.CommonTypes;
 using Matrox.DesignAssistant.Core.Utilities;
 using Newtonsoft.Json.Linq;
 using System.Xml.Linq;

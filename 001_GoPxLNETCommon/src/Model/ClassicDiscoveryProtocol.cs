@@ -130,9 +130,12 @@ namespace GoPxLNETCommon.Model
                 LocalEndPoint = localEndPoint
             };
 
-            // GetInfo is sent before the instance is added. A fast GetInfo reply could therefore
-            // miss the entry, and the indexer in ParseGetInfoReply would throw, which
-            // ClassicSortReply catches.
+            Logger.Debug("GetIP message for instance " + discoveredInstance);
+            // TryAdd keeps the first entry if another thread added the same serial after the check
+            // above.
+            _instances.TryAdd(serialNumber, discoveredInstance);
+
+            // GetInfo is sent once the instance is added, so a fast GetInfo reply finds the entry.
             var getInfo = CreateGetInfoMessage(message.Serial);
 
             try
@@ -143,11 +146,6 @@ namespace GoPxLNETCommon.Model
             {
                 Logger.Error("Failed to send GetIP message.");
             }
-
-            Logger.Debug("GetIP message for instance " + discoveredInstance);
-            // TryAdd keeps the first entry if another thread added the same serial after the check
-            // above.
-            _instances.TryAdd(serialNumber, discoveredInstance);
         }
 
         /// <summary>

@@ -53,7 +53,7 @@ namespace GoHmiLauncher.ViewModel
             /// </summary>
             public Color ItemColor => Instance.HasError() ? Colors.Orange : (Selected ? Colors.LightGray : Colors.Transparent); 
 
-            public bool IsHmiRunning => Instance.HMIStatus == (int) GoHmiStatus.Running;
+            public bool IsHmiRunning => Instance.HMIStatus == (int) HmiStatus.Running;
             
             public string DisplayName => Instance.DisplayName;
 
@@ -493,14 +493,11 @@ namespace GoHmiLauncher.ViewModel
                 // Each instance gets its own designer data folder under the roaming AppData
                 // directory.
                 SetupDesignerDataDirectory(selected.AppId, out var designerDataPath);
-                var thread = new Thread(() =>
-                {
-                    var path = HmiDesignerFile;
-                    // The designer connects to the instance's address on the fixed HMI port.
-                    var arguments = $"--host={selected.Address} --port={HmiPort} --user-data={designerDataPath}";
-                    ViewUtils.StartDesktopProcess(path, arguments, Path.GetDirectoryName(path));
-                });
-                thread.Start();
+                // Started on this thread, so a Win32Exception from the shell reaches the catch below.
+                var path = HmiDesignerFile;
+                // The designer connects to the instance's address on the fixed HMI port.
+                var arguments = $"--host={selected.Address} --port={HmiPort} --user-data={designerDataPath}";
+                ViewUtils.StartDesktopProcess(path, arguments, Path.GetDirectoryName(path));
             }
             catch (Win32Exception w32e)
             {

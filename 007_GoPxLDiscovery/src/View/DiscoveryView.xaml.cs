@@ -4,6 +4,16 @@ using NLog;
 
 namespace GoPxLDiscovery.View
 {
+    /// <summary>
+    /// Raised by an IpAddressControl when its address changes; the sender is that control.
+    /// </summary>
+    public delegate void OnIpModified(object sender, EventArgs e);
+
+    /// <summary>
+    /// Raised when a column header is clicked; the sender is the GridViewColumnHeader.
+    /// </summary>
+    public delegate void OnColumnHeaderClick(object sender, RoutedEventArgs e);
+
     public partial class DiscoveryView
     {
         public event OnIpModified IpModifiedEvent;

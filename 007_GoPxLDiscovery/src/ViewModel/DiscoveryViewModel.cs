@@ -12,6 +12,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using GoPxLDiscovery.View;
+using GoPxLNETCommon;
 using GoPxLNETCommon.Model;
 using GoPxLNETCommon.View;
 using GoPxLNETCommon.ViewModel;
@@ -877,6 +878,7 @@ namespace GoPxLDiscovery.ViewModel
             OnPropertyChanged("CanRestart");  
             OnPropertyChanged("CanTransfer");
             OnPropertyChanged("DisplayStatus");
+            OnPropertyChanged("SerialNumber");
         }
 
         private void UpdateIpControls()
