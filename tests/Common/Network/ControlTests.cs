@@ -77,7 +77,7 @@ namespace Tests.Common.Network
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            var device = Task.Run(() =>
+            Task.Run(() =>
             {
                 for (int n = 0; n < 2; n++)
                     using (var client = listener.AcceptTcpClient())
@@ -98,7 +98,6 @@ namespace Tests.Common.Network
 
             Assert.Equal(accepted ? new byte[] { 7 } : null, _connection.Backup(Local, port));
             Assert.Equal(accepted, _connection.HasUnsavedData(Local, port));
-            device.Wait(2000);
             listener.Stop();
         }
 
