@@ -22,6 +22,9 @@ namespace GoPxLDiscovery.View
         public DiscoveryView()
         {
             InitializeComponent();
+            IpAddress.IpModifiedEvent += OnIpAddressModifiedEvent;
+            Mask.IpModifiedEvent += OnIpAddressModifiedEvent;
+            Gateway.IpModifiedEvent += OnIpAddressModifiedEvent;
         }
 
         // callback method from IpAddressControl:

@@ -38,6 +38,8 @@ namespace DiscoveryExample
             }
             Console.WriteLine($"Backed up {data.Length} bytes from {gopxl[0].DisplayName}, restoring to {gopxl[1].DisplayName}.");
             server.Restore(gopxl[1].Address, gopxl[1].ControlPort, data);
+            // Restore gets no reply: give the device a moment to apply it.
+            Thread.Sleep(1000);
 
             foreach (var instance in gopxl)
                 Console.WriteLine($"{instance.DisplayName}: unsaved data {server.HasUnsavedData(instance.Address, instance.ControlPort)}");
