@@ -15,11 +15,6 @@ namespace Tests.Common
             return folder;
         }
 
-        private class TestInstance : Instance
-        {
-            public override Instance CreateInstance(Instance other) => this;
-        }
-
         [Fact]
         public void AppCfgIsWrittenAndSwitchedOn()
         {

@@ -4,6 +4,14 @@ using Xunit;
 
 namespace Tests.Common
 {
+    /// <summary>
+    /// Instance is abstract; its status rules and its AppConfig are the base class's own.
+    /// </summary>
+    internal class TestInstance : Instance
+    {
+        public override Instance CreateInstance(Instance other) => this;
+    }
+
     public class RuleTests
     {
         [Theory]
@@ -29,11 +37,6 @@ namespace Tests.Common
         {
             var instance = new DiscoveryInstance { AppId = appId };
             Assert.Equal((emulated, classic), (instance.IsEmulated, instance.IsClassic));
-        }
-
-        private class TestInstance : Instance
-        {
-            public override Instance CreateInstance(Instance other) => this;
         }
 
         [Fact]

@@ -101,10 +101,19 @@ namespace GoPxLDevice
 
         private void StartControl()
         {
-            var address = IPAddress.Parse(Info.Address);
-            var listener = new TcpListener(IPAddress.IsLoopback(address) ? address : IPAddress.Loopback, Info.ControlPort);
-            listener.Start();
+            var listener = Listen(Info.ControlPort, client => new Thread(() => Serve(client)) { IsBackground = true }.Start());
             Info.ControlPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+        }
+
+        /// <summary>
+        /// Listens on the device's loopback address (127.0.0.1 when it has another) and hands each
+        /// accepted connection on, until the device is disposed.
+        /// </summary>
+        private TcpListener Listen(int port, Action<TcpClient> accepted)
+        {
+            var address = IPAddress.Parse(Info.Address);
+            var listener = new TcpListener(IPAddress.IsLoopback(address) ? address : IPAddress.Loopback, port);
+            listener.Start();
             lock (_sockets)
                 _sockets.Add(new DisposeAction(listener.Stop));
             new Thread(() =>
@@ -113,8 +122,7 @@ namespace GoPxLDevice
                 {
                     try
                     {
-                        var client = listener.AcceptTcpClient();
-                        new Thread(() => Serve(client)) { IsBackground = true }.Start();
+                        accepted(listener.AcceptTcpClient());
                     }
                     catch (Exception e)
                     {
@@ -123,6 +131,7 @@ namespace GoPxLDevice
                     }
                 }
             }) { IsBackground = true }.Start();
+            return listener;
         }
 
         /// <summary>

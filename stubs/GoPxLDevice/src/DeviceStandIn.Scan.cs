@@ -6,11 +6,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
-using System.Threading;
 
 namespace GoPxLDevice
 {
@@ -120,27 +118,13 @@ namespace GoPxLDevice
         {
             if (ScanDescription == null) return;
             if (Info.GdpPort == 0) Info.GdpPort = Info.ControlPort + 1;
-            var address = IPAddress.Parse(Info.Address);
-            var listener = new TcpListener(IPAddress.IsLoopback(address) ? address : IPAddress.Loopback, Info.GdpPort);
-            listener.Start();
             lock (_sockets)
-                _sockets.Add(new DisposeAction(() => { listener.Stop(); lock (_dataClients) _dataClients.ForEach(c => c.Close()); }));
-            new Thread(() =>
+                _sockets.Add(new DisposeAction(() => { lock (_dataClients) _dataClients.ForEach(c => c.Close()); }));
+            Listen(Info.GdpPort, client =>
             {
-                while (!_disposed)
-                {
-                    try
-                    {
-                        var client = listener.AcceptTcpClient();
-                        lock (_dataClients) _dataClients.Add(client);
-                        client.GetStream().WriteByte(1);
-                    }
-                    catch (Exception e)
-                    {
-                        if (!_disposed) Log("error: " + e.Message);
-                    }
-                }
-            }) { IsBackground = true }.Start();
+                lock (_dataClients) _dataClients.Add(client);
+                client.GetStream().WriteByte(1);
+            });
         }
     }
 }
