@@ -102,20 +102,25 @@ namespace ThirdPartyCameras.GoPxL
                     throw new ThirdPartyCameraGrabException("GoPxL: Cannot set image queue size if camera is not allocated.");
                 }
 
-                // Reception is closed and any pending grab aborted first so no callback writes
-                // into the queue while the handler is replaced under the grab lock.
-                _gdpClient.Close();
-                _dataReceptionEnabled = false;
-                AbortGrab();
-
-                lock (_grabLock)
+                // The trigger lock keeps the connection watcher from reconnecting while the data
+                // client is closed and replaced here.
+                lock (_triggerLock)
                 {
-                    ClearGrabQueue();
-                    _dataHandler?.Dispose();
-                    // The handler is rebuilt because it is created with the queue size,
-                    // components, stamp mode and resample setting current at this moment.
-                    _dataHandler = new DataHandler(MILSystem, GrabQueue, ContainerReserve, GrabQueueSize, AvailableComponents, InternalGrabReferenceStamp, _settings.resample);
-                    SetupGdp();
+                    // Reception is closed and any pending grab aborted first so no callback writes
+                    // into the queue while the handler is replaced under the grab lock.
+                    _gdpClient.Close();
+                    _dataReceptionEnabled = false;
+                    AbortGrab();
+
+                    lock (_grabLock)
+                    {
+                        ClearGrabQueue();
+                        _dataHandler?.Dispose();
+                        // The handler is rebuilt because it is created with the queue size,
+                        // components, stamp mode and resample setting current at this moment.
+                        _dataHandler = new DataHandler(MILSystem, GrabQueue, ContainerReserve, GrabQueueSize, AvailableComponents, InternalGrabReferenceStamp, _settings.resample);
+                        SetupGdp();
+                    }
                 }
             }
         }

@@ -134,6 +134,21 @@ namespace Tests.Camera
             Assert.NotNull(camera.Grab());
         }
 
+        [Fact]
+        public void ConnectionWatcher_LeavesAHealthySensorAlone_ReconnectsAfterARestart()
+        {
+            const string Reconnecting = "Warning: GoPxL: Sensor is unresponsive or disconnected. Will try to reconnect.";
+            var camera = Allocate("{\"type\":\"ProfileRasterUniform\",\"offset\":{\"z\":0}," + Res + ",\"ranges\":[1]}");
+            Assert.False(SpinWait.SpinUntil(() => _log.Contains(Reconnecting), 1500));
+
+            new GoPxLNETCommon.ServerConnection().RestartDevice("127.0.0.1", 3600);
+
+            Assert.True(SpinWait.SpinUntil(() => _log.Contains(Reconnecting), 5000));
+            // Trigger refuses until the watcher has the new data connection open.
+            Assert.True(SpinWait.SpinUntil(() => { try { camera.Trigger(); return true; } catch (ThirdPartyCameraTriggerException) { return false; } }, 5000));
+            Assert.NotNull(camera.Grab());
+        }
+
         [Theory]
         [InlineData("Encoder", 77L, false)]
         [InlineData("Time", 5L * 1024, true)]

@@ -3,6 +3,7 @@
 // (Length, MessageType, Status, DataLength) that ServerConnection checks. Bodies are JSON (0xb001)
 // or MessagePack (0xb000) requests {args, method, path, payload}.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -46,6 +47,7 @@ namespace GoPxLDevice
         public static readonly MessagePackSerializerOptions PackOptions = MessagePackSerializerOptions.Standard;
 
         private readonly object _sync = new object();
+        private readonly List<TcpClient> _controlClients = new List<TcpClient>();
 
         /// <summary>
         /// Answers one control request, under a lock on the device's state.
@@ -55,8 +57,9 @@ namespace GoPxLDevice
             switch (request.Method + " " + request.Path)
             {
                 case "call /system/commands/restart":
-                    // A restart drops unsaved changes.
+                    // A restart drops unsaved changes and every open connection, this one included.
                     LoadedJobDirty = false;
+                    DropConnections();
                     return Done(request);
                 case "call /system/commands/factoryRestore":
                     FactoryRestore();
@@ -101,7 +104,12 @@ namespace GoPxLDevice
 
         private void StartControl()
         {
-            var listener = Listen(Info.ControlPort, client => new Thread(() => Serve(client)) { IsBackground = true }.Start());
+            var listener = Listen(Info.ControlPort, client => new Thread(() =>
+            {
+                lock (_controlClients) _controlClients.Add(client);
+                Serve(client);
+                lock (_controlClients) _controlClients.Remove(client);
+            }) { IsBackground = true }.Start());
             Info.ControlPort = ((IPEndPoint)listener.LocalEndpoint).Port;
         }
 
@@ -132,6 +140,19 @@ namespace GoPxLDevice
                 }
             }) { IsBackground = true }.Start();
             return listener;
+        }
+
+        /// <summary>
+        /// Shuts the control connections down (each one's Serve then ends) and closes the data ones.
+        /// </summary>
+        private void DropConnections()
+        {
+            lock (_controlClients) _controlClients.Where(c => c.Connected).ToList().ForEach(c => c.Client.Shutdown(SocketShutdown.Both));
+            lock (_dataClients)
+            {
+                _dataClients.ForEach(c => c.Close());
+                _dataClients.Clear();
+            }
         }
 
         /// <summary>
@@ -179,7 +200,7 @@ namespace GoPxLDevice
                     }
                     catch (IOException)
                     {
-                        // Callers that only send close at once.
+                        // Callers that only send close at once; a restart has shut this one down.
                         return;
                     }
                 }
