@@ -118,7 +118,8 @@ namespace Tests.Camera
             var container = Frame(camera);
 
             Assert.Equal((2, 1, 1), (container.Range.SizeX, container.Range.SizeY, container.Range.SizeBand));
-            Assert.Contains("Information: Multiple message types recieved. Only SurfaceRasterUniform is used.", _log);
+            // The data callback logs the warning after the frame is queued, so it may come after Grab returns.
+            Assert.True(SpinWait.SpinUntil(() => _log.Contains("Information: Multiple message types recieved. Only SurfaceRasterUniform is used."), 5000));
         }
 
         [Fact]

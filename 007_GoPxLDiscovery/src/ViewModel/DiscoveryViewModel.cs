@@ -909,8 +909,8 @@ namespace GoPxLDiscovery.ViewModel
                     _isDiscovering = false;
                     return;
                 }
-                RefreshInstances(_discovery.GetInstances());
                 _isDiscovering = false;
+                RefreshInstances(_discovery.GetInstances());
                 Logger.Debug("Updated instances in UI");
                 // Auto refresh loops by starting the next discovery after each finished update.
                 if (IsAutoRefresh)
