@@ -205,8 +205,9 @@ public class ServerConnection : IServerConnection
             stream.Write(requestData.ToArray(), 0, requestData.Count);
             // Read the response into a buffer.
             using MemoryStream memoryStream = new MemoryStream();
-            // The first read takes up to 256 bytes; later reads take what the socket reports as
-            // available.
+            // Each read takes up to 256 bytes, or what the socket reports as available if that is
+            // more. Reading goes on until the total length in the first 4 bytes has arrived or the
+            // device closes the connection.
             byte[] buffer = new byte[256];
             int count;
             do
@@ -215,8 +216,8 @@ public class ServerConnection : IServerConnection
                 memoryStream.Write(buffer, 0, count);
                 // Short pause to let more reply bytes arrive before DataAvailable is checked.
                 Thread.Sleep(1);
-                buffer = new byte[client.Available];
-            } while(stream.DataAvailable);
+                buffer = new byte[Math.Max(client.Available, 256)];
+            } while(stream.DataAvailable || count > 0 && (memoryStream.Length < 4 || memoryStream.Length < BitConverter.ToUInt32(memoryStream.GetBuffer(), 0)));
 
             response = memoryStream.ToArray();
         }

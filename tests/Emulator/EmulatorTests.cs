@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -46,6 +47,25 @@ namespace Tests.Emulator
       finally
       {
         process.Kill();
+        control.Shutdown(false);
+      }
+    }
+
+    [Fact]
+    public void StopRequestThatAnInstanceInErrorNeverAnswersEndsAfterItsRetries()
+    {
+      var control = new EmulationControl(Path.GetTempPath(), false, false, false);
+      var instance = new EmulationInstance { AppConfig = { Title = "test", ApplicationId = "emu-" + Guid.NewGuid() }, AppType = "Test" };
+      instance.Status = ServiceStatus.Error;
+      instance.Request = ServiceRequest.Stop;
+      control.Start();
+      try
+      {
+        control.AddServiceInfoRequest(new List<Instance> { instance });
+        Assert.True(SpinWait.SpinUntil(() => instance.Request == ServiceRequest.None, 10000));
+      }
+      finally
+      {
         control.Shutdown(false);
       }
     }

@@ -113,7 +113,14 @@ internal class ClassicDiscoveryProto
 					continue;
 				}
 				Logger.Debug($"Sending data of length {data.Length} to {item.Address}.");
-				udpClient?.Send(data, data.Length, remoteEP);
+				try
+				{
+					udpClient?.Send(data, data.Length, remoteEP);
+				}
+				catch
+				{
+					Logger.Debug($"Failed to send. IP address: {item.Address}");
+				}
 				udpClient?.Dispose();
 				udpClient = null;
 			}

@@ -62,6 +62,7 @@ namespace GoPxLNETCommon.Model
             {
                 Logger.Error(exception, "Failed to construct UdpClient receiver");
                 client?.Dispose();
+                client = null;
             }
             return client;
         }

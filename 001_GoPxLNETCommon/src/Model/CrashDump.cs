@@ -27,7 +27,7 @@ namespace GoPxLNETCommon.Model
             {
                 // Opening HKLM for write fails without elevation, and the outer catch handles
                 // that.
-                var werKey = Registry.LocalMachine.OpenSubKey(WerKey, true);
+                using var werKey = Registry.LocalMachine.OpenSubKey(WerKey, true);
                 if (werKey == null)
                 {
                     // This should never happen. HKLM is an actual required registry key.
@@ -41,9 +41,9 @@ namespace GoPxLNETCommon.Model
                     return;
                 }
 
-                // Logged only for information. A set Disabled value does not stop the dump setup
+                // Logged only for information. A nonzero Disabled value does not stop the dump setup
                 // below.
-                var disabled = werKey.GetValue("Disabled") != null ? "disabled" : "enabled";
+                var disabled = werKey.GetValue("Disabled") is int value && value != 0 ? "disabled" : "enabled";
                 Logger.Info("Windows Error Reporting is " + disabled + ".");
 
                 var dumpsKey = werKey.OpenSubKey(DumpsKey,
@@ -57,7 +57,7 @@ namespace GoPxLNETCommon.Model
                     Logger.Info("Enabled automatic crash dumps.");
                 }
 
-                CreateGoPxLServiceDumpSettings(dumpsKey);
+                using (dumpsKey) CreateGoPxLServiceDumpSettings(dumpsKey);
             }
             catch(Exception e)
             {
@@ -69,12 +69,13 @@ namespace GoPxLNETCommon.Model
         {
             try
             {
-                var werKey = Registry.LocalMachine.OpenSubKey(WerKey, true);
-                var dumpsKey = werKey?.OpenSubKey(DumpsKey, true);
+                using var werKey = Registry.LocalMachine.OpenSubKey(WerKey, true);
+                using var dumpsKey = werKey?.OpenSubKey(DumpsKey, true);
+                using var serviceKey = dumpsKey?.OpenSubKey(GoPxLServiceKey, true);
 
                 // Only the service subkey is deleted. The LocalDumps key stays, so general local
                 // dumps remain on.
-                if (dumpsKey?.OpenSubKey(GoPxLServiceKey, true) != null)
+                if (serviceKey != null)
                 {
                     dumpsKey.DeleteSubKeyTree(GoPxLServiceKey);
                     Logger.Info("GoPxLService crash dumps disabled.");
@@ -94,23 +95,23 @@ namespace GoPxLNETCommon.Model
         {
             try
             {
-                var werKey = Registry.LocalMachine.OpenSubKey(WerKey, false);
+                using var werKey = Registry.LocalMachine.OpenSubKey(WerKey, false);
                 if (werKey == null)
                 {
                     // This should never happen. HKLM is an actual required registry key.
                     return false;
                 }
 
-                var disabled = werKey.GetValue("Disabled") != null ? "disabled" : "enabled";
+                var disabled = werKey.GetValue("Disabled") is int value && value != 0 ? "disabled" : "enabled";
                 Logger.Info("Windows Error Reporting is " + disabled + ".");
 
-                var dumpsKey = werKey.OpenSubKey(DumpsKey, false);
+                using var dumpsKey = werKey.OpenSubKey(DumpsKey, false);
                 if (dumpsKey == null)
                 {
                     return false;
                 }
 
-                var goPxlServiceKey = dumpsKey.OpenSubKey(GoPxLServiceKey, false);
+                using var goPxlServiceKey = dumpsKey.OpenSubKey(GoPxLServiceKey, false);
                 if (goPxlServiceKey == null)
                 {
                     return false;
@@ -157,7 +158,7 @@ namespace GoPxLNETCommon.Model
                                         RegistryKeyPermissionCheck.ReadWriteSubTree,
                                         RegistryRights.FullControl) == null)
             {
-                var goPxLServiceSubKey = dumpsSubKey?.CreateSubKey(GoPxLServiceKey,
+                using var goPxLServiceSubKey = dumpsSubKey?.CreateSubKey(GoPxLServiceKey,
                                                                    RegistryKeyPermissionCheck.ReadWriteSubTree);
                 goPxLServiceSubKey?.SetValue("DumpType", dumpTypeDump);
                 goPxLServiceSubKey?.SetValue("DumpFolder", _instancesFolder);

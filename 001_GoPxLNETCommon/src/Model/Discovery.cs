@@ -165,7 +165,7 @@ namespace GoPxLNETCommon.Model
 
             try
             {
-                _classicDiscovery.Broadcast();
+                if (_isClassicDiscovery) _classicDiscovery.Broadcast();
             }
             catch
             {

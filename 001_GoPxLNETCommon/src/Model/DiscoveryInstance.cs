@@ -154,8 +154,9 @@ public class DiscoveryInstance
         // characters on each side.
         int num3 = ((width > 0.0) ? ((int)(((double)text.Length + 3.0) * num2 / 2.0) - 2) : text.Length);
         num3 = Math.Max(0, num3);
-        // Also truncates when width equals the full text width exactly.
-        if (!(num > 1.0))
+        // Also truncates when width equals the full text width exactly. A width of 0 or less
+        // keeps the whole text.
+        if (!(num > 1.0) && num3 < text.Length)
         {
             return text.Substring(0, num3) + "..." + text.Substring(text.Length - num3, num3);
         }

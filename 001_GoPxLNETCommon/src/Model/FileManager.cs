@@ -790,7 +790,7 @@ namespace GoPxLNETCommon.Model
             bool foundDeviceInfo = FindDeviceInfo(sourceFolder, ref devices);
 
             // Information about remote sensors is available only starting with file version 1.3.46.
-            if (version.Major == 1 && version.Minor == 3)
+            if (version.Major == 1 && version.Minor == 3 && version.Build < 46)
             {
                 // && binds tighter than ||. The warning appears for more than one device, or for
                 // exactly one device in a service or GoMax application.

@@ -116,7 +116,14 @@ internal class GoPxLDiscoveryProtocol
 					continue;
 				}
 				Logger.Debug($"Sending data of length {data.Length} to {item.Address}.");
-				udpClient?.Send(data, data.Length, remoteEP);
+				try
+				{
+					udpClient?.Send(data, data.Length, remoteEP);
+				}
+				catch
+				{
+					Logger.Debug($"Failed to send. IP address: {item.Address}, Port: {dynamicPort}");
+				}
 				udpClient?.Dispose();
 				udpClient = null;
 			}

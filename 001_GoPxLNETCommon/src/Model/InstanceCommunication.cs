@@ -35,9 +35,9 @@ namespace GoPxLNETCommon.Model
 		/// Keyed by application id. An entry's presence is what keeps ListenThread looping, so
 		/// removing it is how a listener is told to stop.
 		/// </summary>
-		private readonly Dictionary<string, Thread> _listenThreads;
+		private readonly ConcurrentDictionary<string, Thread> _listenThreads;
 
-		private readonly Dictionary<string, NamedPipeServerStream> _pipeServers;
+		private readonly ConcurrentDictionary<string, NamedPipeServerStream> _pipeServers;
 		private bool _shuttingDown;
 		private bool _preparingShutDown;
 
@@ -80,8 +80,8 @@ namespace GoPxLNETCommon.Model
 		protected InstanceCommunication(IInstanceControl serviceControl)
 		{
 			_serviceControl = serviceControl;
-			_listenThreads = new Dictionary<string, Thread>();
-			_pipeServers = new Dictionary<string, NamedPipeServerStream>();
+			_listenThreads = new ConcurrentDictionary<string, Thread>();
+			_pipeServers = new ConcurrentDictionary<string, NamedPipeServerStream>();
 		}
 
 		/// <summary>
@@ -311,8 +311,8 @@ namespace GoPxLNETCommon.Model
 
 		/// <summary>
 		/// Sends one request and applies the reply. After a Stop without "Ok", HandleServiceRequest
-		/// sets retry and the call repeats outside the lock, counting down to 0. The nested calls
-		/// also publish, so UpdateServices runs once per attempt.
+		/// sets retry and the call repeats outside the lock, each failed retry counting down to 0.
+		/// The nested calls also publish, so UpdateServices runs once per attempt.
 		/// </summary>
 		protected void ReadServer(Instance service, int retry = 0)
 		{
@@ -361,7 +361,7 @@ namespace GoPxLNETCommon.Model
 			if (retry > 0)
 			{
 				Logger.Debug($"ReadServer retry {retry}.");
-				ReadServer(service, --retry);
+				ReadServer(service, retry);
 			}
 
 			UpdateServices(service);
@@ -483,8 +483,8 @@ namespace GoPxLNETCommon.Model
 					}
 					Logger.Debug($"Received process id {service.UpdatedProcessId} for {service.AppConfig.Title} {service.AppConfig.ApplicationId}.");
 					break;
-				// A reply other than "Ok" starts the retry countdown only once. Later failed
-				// retries leave retry alone, so ReadServer's decrement runs it out.
+				// A reply other than "Ok" starts the retry countdown only once. Each later failed
+				// retry counts it down, and the retry that reaches 0 clears the request.
 				case ServiceRequest.Stop:
 					// stop can fail, because named pipe reading can be stuck to break. At least resend until not success.
 					// pipe reading is stuck for example after sleeping.
@@ -499,6 +499,7 @@ namespace GoPxLNETCommon.Model
 						Logger.Warn($"Did not receive stop reply for {service.AppConfig.Title} {service.AppConfig.ApplicationId}.");
 						retry = StopRetryMaxCount;
 					}
+					else retry--;
 					break;
 			}
 
@@ -547,7 +548,7 @@ namespace GoPxLNETCommon.Model
 						// for example when manually stopping after install configure.
 						if (!_pipeServers.ContainsKey(appId))
 						{
-							_listenThreads.Remove(appId);
+							_listenThreads.TryRemove(appId, out _);
 							return;
 						}
 
@@ -566,24 +567,21 @@ namespace GoPxLNETCommon.Model
 					catch (IOException)
 					{
 						// While a requested stop is in progress, outside shutdown, the broken pipe
-						// is reported as an update and kept. Otherwise the pipe is rebuilt so the
-						// instance can connect again.
+						// is reported as an update. Either way the pipe is rebuilt so the instance
+						// can connect again.
 						if (instance.RequestedStatus == ServiceStatus.Stopping && !_preparingShutDown && !_shuttingDown)
 						{
 							Logger.Debug($"Server {appId} is shutting down.");
 							UpdateServices(instance);
 						}
-						else
-						{
-							server.Disconnect();
-							server.Dispose();
+						server.Disconnect();
+						server.Dispose();
 
-							// re-creation of ListenServer can fail in some ocasions with UnauthorizedAccessException,
-							// when a pipe in use couldn't be closed.
-							Logger.Debug($"Recreated client pipe for {appId}.");
-							server = new NamedPipeServerStream(_clientPipe + "-" + appId);
-							_pipeServers[appId] = server;
-						}
+						// re-creation of ListenServer can fail in some ocasions with UnauthorizedAccessException,
+						// when a pipe in use couldn't be closed.
+						Logger.Debug($"Recreated client pipe for {appId}.");
+						server = new NamedPipeServerStream(_clientPipe + "-" + appId);
+						_pipeServers[appId] = server;
 					}
 					catch (Exception e)
 					{
@@ -629,8 +627,8 @@ namespace GoPxLNETCommon.Model
 				Logger.Error(e, "Exception while trying to dispose pipe.");
 			}
 
-			_pipeServers.Remove(appId);
-			_listenThreads.Remove(appId);
+			_pipeServers.TryRemove(appId, out _);
+			_listenThreads.TryRemove(appId, out _);
 		}
 
 		/// <summary>
@@ -642,10 +640,9 @@ namespace GoPxLNETCommon.Model
 		{
 			lock (_serverCommunicationLock)
 			{
-				if (_pipeServers.ContainsKey(appId))
+				if (_pipeServers.TryRemove(appId, out var pipeServer))
 				{
-					_pipeServers[appId].Dispose();
-					_pipeServers.Remove(appId);
+					pipeServer.Dispose();
 					Logger.Debug("Created a fake connection to stop listening client pipe for " + appId + ".");
 
 					using (var client = new NamedPipeClientStream(_clientPipe + "-" + appId))
@@ -665,7 +662,7 @@ namespace GoPxLNETCommon.Model
 						}
 					}
 				}
-				_listenThreads.Remove(appId);
+				_listenThreads.TryRemove(appId, out _);
 			}
 		}
 

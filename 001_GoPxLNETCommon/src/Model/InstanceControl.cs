@@ -241,6 +241,7 @@ namespace GoPxLNETCommon.Model
 					Logger.Error(e, "Failed to start process " +
 					                service.Process.StartInfo.FileName + " with arguments " +
 					                service.Process.StartInfo.Arguments + ".");
+					service.Process = null;
 					return false;
 				}
 			}

@@ -7,7 +7,7 @@ namespace GoPxLNETCommon.View
 {
     public class ViewUtils {
         /// <summary>
-        /// Asks ShellExecuteEx to fill hProcess. That handle is never closed here.
+        /// Asks ShellExecuteEx to fill hProcess. StartDesktopProcess closes that handle.
         /// </summary>
         const uint SEE_MASK_NOCLOSEPROCESS = 0x0000_0040;
         const int SW_SHOW = 5;
@@ -51,6 +51,8 @@ namespace GoPxLNETCommon.View
         private static extern IntPtr GetDesktopWindow();
         [DllImport("shell32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         private static extern bool ShellExecuteEx(ref ShellExecuteInfo lpExecInfo);
+        [DllImport("kernel32.dll")]
+        private static extern bool CloseHandle(IntPtr hObject);
         
         /// <summary>
         /// Only GridView is handled. Other views, and null, return with no effect. Handlers are
@@ -96,6 +98,8 @@ namespace GoPxLNETCommon.View
             // Win32Exception.
             if (!ShellExecuteEx(ref info))
                 throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+            if (info.hProcess != IntPtr.Zero)
+                CloseHandle(info.hProcess);
         }
     }
 }

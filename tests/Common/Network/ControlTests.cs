@@ -66,14 +66,15 @@ namespace Tests.Common.Network
 
         /// <summary>
         /// A device answering each request with the given status, total-length and data-length
-        /// offsets; the first row is a sound reply.
+        /// offsets; the first row is a sound reply, the last one a sound reply sent in two parts.
         /// </summary>
         [Theory]
-        [InlineData(1, 0, 0, true)]
-        [InlineData(2, 0, 0, false)]
-        [InlineData(1, 1, 0, false)]
-        [InlineData(1, 0, -1, false)]
-        public void Backup_And_HasUnsavedData_AcceptOnlyStatusOneWithMatchingLengths(int status, int totalOffset, int dataOffset, bool accepted)
+        [InlineData(1, 0, 0, true, 0)]
+        [InlineData(2, 0, 0, false, 0)]
+        [InlineData(1, 1, 0, false, 0)]
+        [InlineData(1, 0, -1, false, 0)]
+        [InlineData(1, 0, 0, true, 50)]
+        public void Backup_And_HasUnsavedData_AcceptOnlyStatusOneWithMatchingLengths(int status, int totalOffset, int dataOffset, bool accepted, int gap)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -91,7 +92,10 @@ namespace Tests.Common.Network
                         var bytes = reply.ToBytes();
                         BitConverter.GetBytes((uint)(bytes.Length + totalOffset)).CopyTo(bytes, 0);
                         BitConverter.GetBytes((uint)(bytes.Length - 14 + dataOffset)).CopyTo(bytes, 10);
-                        stream.Write(bytes, 0, bytes.Length);
+                        int split = gap > 0 ? 10 : 0;
+                        stream.Write(bytes, 0, split);
+                        Thread.Sleep(gap);
+                        stream.Write(bytes, split, bytes.Length - split);
                     }
             });
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
