@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -48,6 +49,14 @@ namespace Tests.Emulator
         process.Kill();
         control.Shutdown(false);
       }
+    }
+
+    [Fact]
+    public void CopyKeepsTheDescriptiveDetails()
+    {
+      var instance = new EmulationInstance { Description = "d", AppType = "t", OriginalAppId = "o", Version = new Version(1, 3), VirtualSensors = new List<string> { "s" } };
+      var copy = (EmulationInstance)instance.CreateInstance(instance);
+      Assert.Equal(new object[] { "d", "t", "o", new Version(1, 3), "s" }, new object[] { copy.Description, copy.AppType, copy.OriginalAppId, copy.Version, copy.VirtualSensors?[0] });
     }
 
     [Theory]

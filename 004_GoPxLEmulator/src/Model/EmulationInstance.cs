@@ -37,6 +37,13 @@ namespace GoPxLEmulator.Model
     /// </summary>
     public EmulationInstance() : base() { }
 
-    public EmulationInstance(EmulationInstance other) : base(other) { }
+    public EmulationInstance(EmulationInstance other) : base(other)
+    {
+      Description = other.Description;
+      AppType = other.AppType;
+      OriginalAppId = other.OriginalAppId;
+      Version = other.Version;
+      VirtualSensors = other.VirtualSensors;
+    }
   }
 }

@@ -90,10 +90,8 @@ namespace GoPxLEmulator.ViewModel
             _currentDispatcher = Dispatcher.CurrentDispatcher;
             try
             {
-                // A missing setting makes Convert.ToInt32(null) return 0 rather than throw, so the
-                // default only applies to unparsable values. With 0 the start and data-load waits
-                // shrink to zero-length sleeps.
-                _emulationInstanceWait = Convert.ToInt32(ConfigurationManager.AppSettings["EmulationInstanceWait"]);
+                // A missing or unparsable setting throws here, so the default applies.
+                _emulationInstanceWait = int.Parse(ConfigurationManager.AppSettings["EmulationInstanceWait"]);
             }
             catch (Exception)
             {
@@ -349,6 +347,7 @@ namespace GoPxLEmulator.ViewModel
             {
                 Logger.Error(e, "Exception in emulation.");
                 HandleStartupError("Emulation startup failed.", webPort, basePort);
+                return false;
             }
 
             _starting = false;
@@ -754,12 +753,12 @@ namespace GoPxLEmulator.ViewModel
 
         public void OnUpdateStatus(object sender, ElapsedEventArgs e)
         {
-            // The timer fires on a thread-pool thread. The null check and assignment are not
-            // atomic, so two close ticks may both start a thread.
-            if (_updateThread == null)
+            // The timer fires on a thread-pool thread. The check and assignment are one atomic
+            // step, so two close ticks cannot both start a thread.
+            var thread = new Thread(() => UpdateStatusInfoThread(CommunicationUpdateWait));
+            if (Interlocked.CompareExchange(ref _updateThread, thread, null) == null)
             {
-                _updateThread = new Thread(() => UpdateStatusInfoThread(CommunicationUpdateWait));
-                _updateThread.Start();
+                thread.Start();
             }
         }
 
@@ -817,7 +816,7 @@ namespace GoPxLEmulator.ViewModel
 
                 Thread.Sleep(CommunicationUpdateWait);
 
-                foreach (var instance in _instances)
+                foreach (var instance in _instances.ToList())
                 {
                     bool containsApp;
                     lock (_stoppingInstanceLock)
@@ -941,8 +940,9 @@ namespace GoPxLEmulator.ViewModel
             }
 
             // Losing the last instance outside a restart ends the whole emulator session. During a
-            // restart the list is emptied on purpose before Emulate refills it.
-            if (_instances.Count == 0 && !_restarting)
+            // restart the list is emptied on purpose before Emulate refills it, and during a
+            // shutdown Shutdown is already running.
+            if (_instances.Count == 0 && !_restarting && !_shutdown)
             {
                 Shutdown();
             }

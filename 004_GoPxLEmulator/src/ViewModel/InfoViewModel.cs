@@ -16,8 +16,8 @@ namespace GoPxLEmulator.ViewModel {
         private InfoView _view;
 
         /// <summary>
-        /// Copies the instance's fields before the window exists, so a reopened window binds fresh
-        /// values; a null instance throws here.
+        /// Copies the instance's fields and notifies the bindings, so an open or reopened window
+        /// shows fresh values; a null instance throws here.
         /// </summary>
         public void ShowInfoWindow(EmulationInstance instance) {
             SetInstance(instance);
@@ -50,8 +50,8 @@ namespace GoPxLEmulator.ViewModel {
         }
 
         /// <summary>
-        /// These properties raise no change notice, so values set while the window is open do not
-        /// refresh its bindings.
+        /// These properties raise no change notice themselves; SetInstance raises one for all of
+        /// them.
         /// </summary>
         public string Title { get; set; }
         public string Description { get; set; }
@@ -68,6 +68,7 @@ namespace GoPxLEmulator.ViewModel {
             OriginalAppId = instance.OriginalAppId;
             // Throws if Version is null.
             Version = instance.Version.ToString();
+            OnPropertyChanged(string.Empty);
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
