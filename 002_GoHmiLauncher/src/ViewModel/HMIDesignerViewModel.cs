@@ -190,9 +190,11 @@ namespace GoHmiLauncher.ViewModel
                 {
                     _selectedInstance.Instance.Copy(_selectedInstance.Instance.OriginalInstance);
                 }
+                if (_selectedInstance != null) _selectedInstance.Selected = false;
                 _selectedInstance = value;
                 if (_selectedInstance != null)
                 {
+                    _selectedInstance.Selected = true;
                     _selectedInstance.Instance.OriginalInstance = null;
                     // The AppId is remembered so the same instance stays selected after the list
                     // is rebuilt.
@@ -471,9 +473,10 @@ namespace GoHmiLauncher.ViewModel
                 Discover();
                 // Gives up after 15 s, so it checks a stale list if discovery runs long.
                 _hmiCheckEvent.WaitOne(HmiCheckMaxWait);
-                // This reads the collection from the worker thread after the dispatcher replaced
-                // it.
-                if (Instances.All(item => item.AppId != selected.AppId))
+                _hmiCheckEvent.Dispose();
+                _hmiCheckEvent = null;
+                // Read on the dispatcher, which may still be rebuilding the list after a timeout.
+                if (Application.Current.Dispatcher.Invoke(() => Instances.All(item => item.AppId != selected.AppId)))
                 {
                     MessageBox.Show("The selected instance " + selected.DisplayName + " is not running", "Error",
                         MessageBoxButton.OK, MessageBoxImage.Hand);
@@ -481,9 +484,6 @@ namespace GoHmiLauncher.ViewModel
                     Application.Current.Dispatcher.BeginInvoke(new Action(() => { Mouse.OverrideCursor = null; }));
                     return;
                 }
-
-                _hmiCheckEvent.Dispose();
-                _hmiCheckEvent = null;
             }
 
             Logger.Info("Starting HMI Designer.");
