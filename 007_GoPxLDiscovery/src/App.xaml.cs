@@ -75,6 +75,7 @@ namespace GoPxLDiscovery
                 {
                     rule.SetLoggingLevels(NLog.LogLevel.Debug, NLog.LogLevel.Fatal);
                 }
+                LogManager.ReconfigExistingLoggers();
             }
 
             // create app mutex and prevent multi-run unless multiple --multi arguments were passed in:

@@ -358,7 +358,7 @@ namespace GoPxLDiscovery.ViewModel
 
         public bool CanRefresh
         {
-            get { return !_isDiscovering && !IsAutoRefresh && (SelectedInstance == null || IsDeviceReady); }
+            get { return !_isDiscovering && !IsAutoRefresh; }
         }
 
         public bool CanLaunch
@@ -443,9 +443,11 @@ namespace GoPxLDiscovery.ViewModel
                 {
                     _selectedInstance.Instance.Copy(_selectedInstance.Instance.OriginalInstance);
                 }
+                if (_selectedInstance != null) _selectedInstance.Selected = false;
                 _selectedInstance = value;
                 if (_selectedInstance != null)
                 {
+                    _selectedInstance.Selected = true;
                     // The new selection starts without a snapshot. Its AppId is remembered so
                     // RefreshInstances can reselect it after a rebuild.
                     _selectedInstance.Instance.OriginalInstance = null;
@@ -653,7 +655,7 @@ namespace GoPxLDiscovery.ViewModel
 
                 Discover();
                 
-            }).Start();
+            }) { IsBackground = true }.Start();
         }
 
         private void OnRestoreDefaults()
