@@ -70,6 +70,14 @@ namespace Tests.Emulator
       }
     }
 
+    [Fact]
+    public void CopyKeepsTheDescriptiveDetails()
+    {
+      var instance = new EmulationInstance { Description = "d", AppType = "t", OriginalAppId = "o", Version = new Version(1, 3), VirtualSensors = new List<string> { "s" } };
+      var copy = (EmulationInstance)instance.CreateInstance(instance);
+      Assert.Equal(new object[] { "d", "t", "o", new Version(1, 3), "s" }, new object[] { copy.Description, copy.AppType, copy.OriginalAppId, copy.Version, copy.VirtualSensors?[0] });
+    }
+
     [Theory]
     [InlineData("http://127.0.0.1:8900/", true)]
     [InlineData("https://10.1.2.3/internalLog", true)]
