@@ -65,6 +65,7 @@ namespace ThirdPartyCameras.GoPxL
             // This must stay before the try block. That way, the finally block that calls Set runs
             // only after this callback has taken the gate.
             _callBackHandle.Reset();
+            MILContainer container = null;
 
             try
             {
@@ -94,9 +95,9 @@ namespace ThirdPartyCameras.GoPxL
                     }
                 }
 
-                // This check runs after the loop. An empty set never reaches gdpDataMsgs[0] below.
-                // A set that holds only a stamp message can still reach it.
-                if(data.Count == 0)
+                // This check runs after the loop. A set without data messages, empty or holding
+                // only a stamp message, never reaches gdpDataMsgs[0] below.
+                if(gdpDataMsgs.Count == 0)
                 {
                     throw new Exception("Frame did not get initialized when it should have.");
                 }
@@ -108,8 +109,6 @@ namespace ThirdPartyCameras.GoPxL
                     missedFrame = 1;
                     return;
                 }
-
-                MILContainer container = null;
 
                 // Reusing a container from the reserve avoids a MIL allocation on every frame. A
                 // new one is allocated only when the reserve is empty.
@@ -190,6 +189,11 @@ namespace ThirdPartyCameras.GoPxL
             }
             catch (Exception e)
             {
+                // A container taken for this frame but not queued goes back to the reserve.
+                if (container != null && container.IsAllocated)
+                {
+                    _containerReserve.Enqueue(container);
+                }
                 throw new Exception("GoPxL: Trigger callback error: " + e.Message, e);
             }
             finally
@@ -518,10 +522,10 @@ namespace ThirdPartyCameras.GoPxL
 
                 if (hasIntensity)
                 {
-                    // The 1-D intensities are copied into an N x 1 array, so the component gets
-                    // width 1 and height N. This is transposed relative to the 1 x N range bands.
+                    // The 1-D intensities are copied into a 1 x N array, so the component gets
+                    // width N and height 1, like the range bands.
                     int size = pMsg.Intensities.Length;
-                    intensityOutput = new byte[size, 1];
+                    intensityOutput = new byte[1, size];
                     Buffer.BlockCopy(pMsg.Intensities, 0, intensityOutput, 0, size);
                 }
             }

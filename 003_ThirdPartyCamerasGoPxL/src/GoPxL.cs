@@ -206,14 +206,16 @@ namespace ThirdPartyCameras.GoPxL
                 _system.Start();
             }
             catch(ThirdPartyCameraAllocateException) {
+                Free();
                 throw;
             }
             catch (Exception e)
             {
+                Free();
                 throw new ThirdPartyCameraAllocateException("GoPxL: Allocation error: " + e.Message, e);
             }
-            // The watcher starts only after a successful allocation, so a failed Allocate leaves
-            // no background task running.
+            // The watcher starts only after a successful allocation, and a failed one is freed, so
+            // it leaves no background task and no connection open.
             base.Allocate();
 
             _watcherCancel = new CancellationTokenSource();
@@ -403,8 +405,7 @@ namespace ThirdPartyCameras.GoPxL
         {
             try
             {
-                // The watcher is cancelled first so it cannot reconnect while the objects below
-                // are being disposed.
+                // The watcher is cancelled first so it starts no further reconnect.
                 if (_watcherCancel != null)
                 {
                     _watcherCancel.Cancel();
@@ -413,40 +414,45 @@ namespace ThirdPartyCameras.GoPxL
                     _connectionWatcher?.Wait(new TimeSpan(5000));
                 }
 
-                if (_gdpClient != null)
+                // The rest runs under the trigger lock, so a reconnect that the watcher has begun
+                // ends before the objects are disposed and none recreates them afterwards.
+                lock (_triggerLock)
                 {
-                    _gdpClient.ClearData();
-                    _gdpClient.Dispose();
-                    _gdpClient = null;
-                }
-
-                if (_system != null)
-                {
-                    if (_system.IsConnected)
+                    if (_gdpClient != null)
                     {
-                        try
-                        {
-                            // Stop failures are ignored so the disconnect and dispose below still
-                            // run.
-                            _system.Stop();
-                        }
-                        catch { }
+                        _gdpClient.ClearData();
+                        _gdpClient.Dispose();
+                        _gdpClient = null;
+                    }
 
-                        _system.Disconnect();
+                    if (_system != null)
+                    {
                         if (_system.IsConnected)
                         {
-                            MessageLogger.Log(MessageSeverity.Warning, "GoPxL: Could not disconnect the sensor.");
-                        }
-                    }
-                    _system.Dispose();
-                    _system = null;
-                }
+                            try
+                            {
+                                // Stop failures are ignored so the disconnect and dispose below still
+                                // run.
+                                _system.Stop();
+                            }
+                            catch { }
 
-                _dataHandler?.Dispose();
-                _dataHandler = null;
+                            _system.Disconnect();
+                            if (_system.IsConnected)
+                            {
+                                MessageLogger.Log(MessageSeverity.Warning, "GoPxL: Could not disconnect the sensor.");
+                            }
+                        }
+                        _system.Dispose();
+                        _system = null;
+                    }
+
+                    _dataHandler?.Dispose();
+                    _dataHandler = null;
                 
-                _abortGrab?.Dispose();
-                _abortGrab = null;
+                    _abortGrab?.Dispose();
+                    _abortGrab = null;
+                }
             }
             catch (Exception e)
             {
@@ -470,6 +476,8 @@ namespace ThirdPartyCameras.GoPxL
                 {
                     LastGrabbedMILContainer.Dispose();
                 }
+                // Cleared so a grab that times out or is aborted cannot hand it back a second time.
+                LastGrabbedMILContainer = null;
             }
             
             _abortGrab?.Dispose();

@@ -131,6 +131,7 @@ namespace FenroVel
             catch (GoPxLSdk.GoRequestException)
             {
                 MessageLogger.Log(Matrox.DesignAssistant.Core.CommonTypes.MessageSeverity.Error, "GoPxL: Job change failed - check for typo");
+                throw;
             }
             catch(Exception ex)
             {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using FenroVel;
+using GoPxLSdk;
 using Matrox.DesignAssistant.Core.CommonTypes;
 using Matrox.DesignAssistant.Core.Platforms.ThirdPartyCamera;
 using Matrox.DesignAssistant.Core.Projects.PlatformConfigurationPackage.CameraComponent;
@@ -99,14 +100,16 @@ namespace Tests.Camera
         }
 
         [Theory]
-        [InlineData("{\"type\":\"SurfacePointCloud\",\"offset\":{\"x\":1,\"y\":2,\"z\":3}," + Res + ",\"ranges\":[[[1,2,3],[4,5,6]]]}", new short[] { 1, 4 }, new short[] { 2, 5 }, new short[] { 3, 6 }, 2.0)]
-        [InlineData("{\"type\":\"ProfilePointCloud\",\"offset\":{\"x\":1,\"z\":3}," + Res + ",\"ranges\":[[1,3],[4,6]]}", new short[] { 1, 4 }, new short[] { 0, 0 }, new short[] { 3, 6 }, 0.0)]
-        public void PointCloud_GivesXYZBands(string message, short[] x, short[] y, short[] z, double offsetY)
+        [InlineData("{\"type\":\"SurfacePointCloud\",\"offset\":{\"x\":1,\"y\":2,\"z\":3}," + Res + ",\"ranges\":[[[1,2,3],[4,5,6]]],\"intensities\":[[7,8]]}", new short[] { 1, 4 }, new short[] { 2, 5 }, new short[] { 3, 6 }, 2.0)]
+        [InlineData("{\"type\":\"ProfilePointCloud\",\"offset\":{\"x\":1,\"z\":3}," + Res + ",\"ranges\":[[1,3],[4,6]],\"intensities\":[7,8]}", new short[] { 1, 4 }, new short[] { 0, 0 }, new short[] { 3, 6 }, 0.0)]
+        public void PointCloud_GivesXYZBandsAndAnIntensityOfTheSameSize(string message, short[] x, short[] y, short[] z, double offsetY)
         {
             var container = Frame(Allocate(message));
 
             Assert.Equal(new[] { x, y, z }, new[] { Data(container.Range.Bands.Red.ID, new short[2]), Data(container.Range.Bands.Green.ID, new short[2]), Data(container.Range.Bands.Blue.ID, new short[2]) });
             Assert.Equal(offsetY, container.Range.Calibration[1]);
+            Assert.Equal((container.Range.SizeX, container.Range.SizeY), (container.Intensity.SizeX, container.Intensity.SizeY));
+            Assert.Equal(new byte[] { 7, 8 }, Data(container.Intensity.ID, new byte[2]));
         }
 
         [Fact]
@@ -120,6 +123,25 @@ namespace Tests.Camera
             Assert.Equal((2, 1, 1), (container.Range.SizeX, container.Range.SizeY, container.Range.SizeBand));
             // The data callback logs the warning after the frame is queued, so it may come after Grab returns.
             Assert.True(SpinWait.SpinUntil(() => _log.Contains("Information: Multiple message types recieved. Only SurfaceRasterUniform is used."), 5000));
+        }
+
+        [Fact]
+        public void AfterAnAbortedGrab_TheNextFrameDoesNotGoIntoTheContainerStillHeld()
+        {
+            var camera = Allocate("{\"type\":\"ProfileRasterUniform\",\"offset\":{\"z\":0}," + Res + ",\"ranges\":[1]}", queueSize: 1);
+            Frame(camera);
+            var aborted = System.Threading.Tasks.Task.Run(() => camera.Grab());
+            Thread.Sleep(300);
+            camera.AbortGrab();
+            Assert.ThrowsAny<Exception>(() => aborted.GetAwaiter().GetResult());
+
+            camera.Trigger();
+            Assert.True(SpinWait.SpinUntil(() => camera.GrabQueueFull, 5000));
+            var held = camera.Grab();
+            camera.Trigger();
+            Assert.True(SpinWait.SpinUntil(() => camera.GrabQueueFull, 5000));
+
+            Assert.NotSame(held, camera.GrabQueue.Take());
         }
 
         [Fact]
@@ -180,13 +202,14 @@ namespace Tests.Camera
 
             Assert.Contains(message, e.Message);
             Assert.False(camera.IsAllocated);
+            Assert.False((camera.GetSDKObject("GoSystem") as GoSystem)?.IsConnected == true || (camera.GetSDKObject("GoGdpClient") as GoGdpClient)?.IsConnected == true);
         }
 
         [Theory]
         [InlineData("B", "B", false, null)]
         [InlineData("A", "A", true, null)] // already loaded: no load, so unsaved changes stay
         [InlineData("Typo", "A", true, "Error: GoPxL: Job change failed - check for typo")]
-        public void JobChangeStep_LoadsTheJobWhenAnotherIsLoaded(string input, string loaded, bool dirty, string logged)
+        public void JobChangeStep_LoadsTheJobWhenAnotherIsLoaded_FailsWhenTheCameraRejectsIt(string input, string loaded, bool dirty, string logged)
         {
             var camera = Allocate(Stamp);
             _device.Device.LoadedJobDirty = true;
@@ -195,10 +218,10 @@ namespace Tests.Camera
             var step = new JobChangeStep { Context = new StepContext { Project = project } };
             step.SetInputValue("JobNameInput", input);
 
-            step.Execute();
+            var e = Record.Exception(() => step.Execute());
 
             Assert.Equal((loaded, dirty), (_device.Device.State.LoadedJob, _device.Device.LoadedJobDirty));
-            Assert.Equal(logged != null, _log.Contains(logged));
+            Assert.Equal((logged != null, logged != null), (_log.Contains(logged), e is GoRequestException));
         }
 
         [Theory]
