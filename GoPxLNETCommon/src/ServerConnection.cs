@@ -51,7 +51,7 @@ public class ServerConnection : IServerConnection
     public byte[] Backup(string address, int port)
     {
         // The id is not serialized, so the device never sees it.
-        int nextRequestId = _nextId++;
+        int requestId = _nextId++;
         Payload contents = new Payload
         {
             contents = new[]
@@ -59,7 +59,7 @@ public class ServerConnection : IServerConnection
                 "global", "allWorkspaces", "allJobs", "replay", "liveJob"
             }
         };
-        Request archiveRequest = new Request() { RequestId = nextRequestId, method = "call", args = new Args(), MsgPackMethod = "call", path = BackupPath, payload = contents };
+        Request archiveRequest = new Request() { RequestId = requestId, method = "call", args = new Args(), MsgPackMethod = "call", path = BackupPath, payload = contents };
         var archiveRequestData = MessagePackSerializer.Serialize(archiveRequest, PackOptions);
         List<byte> requestDataPack = GetRequestData(ProtocolMode.MessagePack, archiveRequestData, archiveRequestData.Length);
         Logger.Info("Sending archive REST API command.");
@@ -89,15 +89,15 @@ public class ServerConnection : IServerConnection
 
     public void Restore(string address, int port, byte[] restoreData)
     {
-        int nextRequestId = _nextId++;
+        int requestId = _nextId++;
         RestorePayload contents = new RestorePayload
         {
             contents = new [] { "global", "allWorkspaces", "allJobs", "replay", "liveJob"},
             data = restoreData
         };
-        RestoreRequest archiveRequest = new RestoreRequest() { RequestId = nextRequestId, method = "call", args = new Args(), MsgPackMethod = "call", path = RestorePath, payload = contents };
-        var archiveRequestData = MessagePackSerializer.Serialize(archiveRequest, PackOptions);
-        List<byte> requestDataPack = GetRequestData(ProtocolMode.MessagePack, archiveRequestData, archiveRequestData.Length);
+        RestoreRequest restoreRequest = new RestoreRequest() { RequestId = requestId, method = "call", args = new Args(), MsgPackMethod = "call", path = RestorePath, payload = contents };
+        var restoreRequestData = MessagePackSerializer.Serialize(restoreRequest, PackOptions);
+        List<byte> requestDataPack = GetRequestData(ProtocolMode.MessagePack, restoreRequestData, restoreRequestData.Length);
         Logger.Info("Sending restore REST API command.");
         // No reply is awaited, so success of the restore is not reported to the caller.
         SendMessage(requestDataPack, address, port);
@@ -130,7 +130,7 @@ public class ServerConnection : IServerConnection
     {
         // 4 + 2 + 4 bytes; the reply header is 14 because it adds a 4-byte status.
         const int SIZE = 10;
-        ControlProtocolRequestHeader tSetWebHeader = new ControlProtocolRequestHeader
+        ControlProtocolRequestHeader header = new ControlProtocolRequestHeader
         {
                 Length = SIZE + (uint)length,
                 MessageType = (ushort)mode,
@@ -139,9 +139,9 @@ public class ServerConnection : IServerConnection
         List<byte> requestData = new List<byte>();
         // BitConverter uses machine byte order, which is little-endian on the platforms .NET
         // Framework runs on.
-        requestData.AddRange(BitConverter.GetBytes(tSetWebHeader.Length));
-        requestData.AddRange(BitConverter.GetBytes(tSetWebHeader.MessageType));
-        requestData.AddRange(BitConverter.GetBytes(tSetWebHeader.DataLength));
+        requestData.AddRange(BitConverter.GetBytes(header.Length));
+        requestData.AddRange(BitConverter.GetBytes(header.MessageType));
+        requestData.AddRange(BitConverter.GetBytes(header.DataLength));
         switch (mode)
         {
             case ProtocolMode.MessagePack:

@@ -18,7 +18,7 @@ namespace Tests.Common
                 Status = 1, Signature = signature, Serial = serial, IsDhcp = 0,
                 Reserved0 = new byte[4], Address = new byte[] { 127, 0, 0, 9 }, Reserved1 = new byte[4],
                 Mask = new byte[] { 255, 0, 0, 0 }, Reserved2 = new byte[4], Gateway = new byte[] { 127, 0, 0, 1 },
-                Reserved3 = new byte[4], Reserve4 = new byte[4]
+                Reserved3 = new byte[4], Reserved4 = new byte[4]
             });
 
         private static byte[] GetInfoReply(uint serial, params (string Name, string Value)[] properties)

@@ -56,7 +56,7 @@ internal class ClassicDiscoveryProto
 			};
 			udpClient.Client.ExclusiveAddressUse = false;
 			udpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, optionValue: true);
-			udpClient.Client.Bind(new IPEndPoint(IPAddress.Any, 3220));
+			udpClient.Client.Bind(new IPEndPoint(IPAddress.Any, ClassicDiscoveryPort));
 			return udpClient;
 		}
 		catch (Exception ex)
@@ -79,7 +79,7 @@ internal class ClassicDiscoveryProto
 			udpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, optionValue: true);
 			// Senders bind to port 3220 on each local address, alongside the receiver bound to the
 			// same port through ReuseAddress.
-			udpClient.Client.Bind(new IPEndPoint(address, 3220));
+			udpClient.Client.Bind(new IPEndPoint(address, ClassicDiscoveryPort));
 			return udpClient;
 		}
 		catch (Exception ex)
@@ -92,7 +92,7 @@ internal class ClassicDiscoveryProto
 	private void SendMessage(byte[] data)
 	{
 		UdpClient udpClient = null;
-		IPEndPoint remoteEP = new IPEndPoint(IPAddress.Broadcast, 3220);
+		IPEndPoint remoteEP = new IPEndPoint(IPAddress.Broadcast, ClassicDiscoveryPort);
 		try
 		{
 			foreach (UnicastIPAddressInformation item in from a in NetworkInterface.GetAllNetworkInterfaces()
@@ -150,8 +150,8 @@ internal class ClassicDiscoveryProto
 		return GoStructUtils.ToByteArray(new ClassicDiscoveryGetIPCommand
 		{
 			Length = Marshal.SizeOf(typeof(ClassicDiscoveryGetIPCommand)),
-			MessageId = 1L,
-			Signature = 88254418865484L,
+			MessageId = ClassicDiscoveryCommandGetIP,
+			Signature = ClassicBroadcastSignature,
 			Serial = 0L
 		});
 	}
@@ -161,8 +161,8 @@ internal class ClassicDiscoveryProto
 		return GoStructUtils.ToByteArray(new ClassicDiscoveryGetInfoHeader
 		{
 			Length = Marshal.SizeOf(typeof(ClassicDiscoveryGetInfoHeader)),
-			MessageId = 5L,
-			Signature = 88254418865484L,
+			MessageId = ClassicDiscoveryCommandGetInfo,
+			Signature = ClassicBroadcastSignature,
 			Serial = serialNumber
 		});
 	}
@@ -177,7 +177,7 @@ internal class ClassicDiscoveryProto
 		ClassicDiscoveryGetIPReply classicDiscoveryGetIPReply = GoStructUtils.FromByteArray<ClassicDiscoveryGetIPReply>(bytes);
 		// A reply is accepted only when the exact struct size, the signature, the GetIP reply id
 		// and the OK status all match.
-		if (classicDiscoveryGetIPReply.Length != Marshal.SizeOf(typeof(ClassicDiscoveryGetIPReply)) || classicDiscoveryGetIPReply.Signature != 88254418865484L || classicDiscoveryGetIPReply.MessageId != 4097 || classicDiscoveryGetIPReply.Status != 1)
+		if (classicDiscoveryGetIPReply.Length != Marshal.SizeOf(typeof(ClassicDiscoveryGetIPReply)) || classicDiscoveryGetIPReply.Signature != ClassicBroadcastSignature || classicDiscoveryGetIPReply.MessageId != ClassicDiscoveryReplyGetIP || classicDiscoveryGetIPReply.Status != ClassicDiscoveryOkStatus)
 		{
 			Logger.Debug("Parsing Classic GetIP reply failed due to invalid header params.");
 			return;
@@ -190,16 +190,16 @@ internal class ClassicDiscoveryProto
 			Logger.Debug("Instance already discovered. Parsing stopped.");
 			return;
 		}
-		string text = new IPAddress(BitConverter.ToUInt32(classicDiscoveryGetIPReply.Address, 0)).ToString();
-		uint num = BitConverter.ToUInt32(classicDiscoveryGetIPReply.Mask, 0);
-		uint num2 = BitConverter.ToUInt32(classicDiscoveryGetIPReply.Gateway, 0);
-		DiscoveryInstance getIPReply = new DiscoveryInstance
+		string address = new IPAddress(BitConverter.ToUInt32(classicDiscoveryGetIPReply.Address, 0)).ToString();
+		uint mask = BitConverter.ToUInt32(classicDiscoveryGetIPReply.Mask, 0);
+		uint gateway = BitConverter.ToUInt32(classicDiscoveryGetIPReply.Gateway, 0);
+		DiscoveryInstance discoveredInstance = new DiscoveryInstance
 		{
 			SerialNumber = serial,
 			Dhcp = (classicDiscoveryGetIPReply.IsDhcp != 0),
-			Address = text,
-			Mask = new IPAddress(num).ToString(),
-			Gateway = new IPAddress(num2).ToString(),
+			Address = address,
+			Mask = new IPAddress(mask).ToString(),
+			Gateway = new IPAddress(gateway).ToString(),
 			AppId = "classic-" + serial,
 			AppName = "Gocator Classic",
 			LocalEndPoint = localEndPoint
@@ -217,27 +217,27 @@ internal class ClassicDiscoveryProto
 		}
 		// The instance is added even when sending GetInfo fails, leaving the ports, version and
 		// model unset.
-		_classicInstances.Add(getIPReply);
+		_classicInstances.Add(discoveredInstance);
 	}
 
 	public void ParseGetInfoReply(byte[] bytes)
 	{
-		List<GoDiscoveryProperty> list = new List<GoDiscoveryProperty>();
+		List<GoDiscoveryProperty> properties = new List<GoDiscoveryProperty>();
 		using MemoryStream input = new MemoryStream(bytes);
 		using BinaryReader binaryReader = new BinaryReader(input);
-		long num = binaryReader.ReadInt64();
+		long messageLength = binaryReader.ReadInt64();
 		// The declared length must be positive and no larger than the received buffer.
-		if (num > bytes.Length || num <= 0)
+		if (messageLength > bytes.Length || messageLength <= 0)
 		{
 			Logger.Debug("Parsing Classic GetInfo reply failed due to incorrect message size.");
 			return;
 		}
-		long num2 = binaryReader.ReadInt64();
-		long num3 = binaryReader.ReadInt64();
-		long num4 = binaryReader.ReadInt64();
+		long messageId = binaryReader.ReadInt64();
+		long infoStatus = binaryReader.ReadInt64();
+		long signature = binaryReader.ReadInt64();
 		// The order of fields is length, id, status, signature. This differs from the order in the
 		// GetIP reply.
-		if (num2 != 4101 || num4 != 88254418865484L || num3 != 1)
+		if (messageId != ClassicDiscoveryReplyGetInfo || signature != ClassicBroadcastSignature || infoStatus != ClassicDiscoveryOkStatus)
 		{
 			Logger.Debug("Parsing Classic GetInfo reply failed due to invalid header params.");
 			return;
@@ -245,27 +245,27 @@ internal class ClassicDiscoveryProto
 		// This is a fixed binary layout, so every skipped read has to stay in place for the later
 		// fields to line up.
 		binaryReader.ReadUInt16();
-		uint num5 = binaryReader.ReadUInt32();
+		uint serialNumber = binaryReader.ReadUInt32();
 		// GetInfo carries the serial as a 32-bit value here, while GetIP carries a 64-bit value.
 		// Matching is done by their decimal strings.
-		DiscoveryInstance discoveryInstance = Instance(num5.ToString());
+		DiscoveryInstance discoveryInstance = Instance(serialNumber.ToString());
 		if (discoveryInstance == null)
 		{
 			Logger.Debug("Parsing Classic GetInfo reply. Unknown instance.");
 			return;
 		}
-		uint num6 = binaryReader.ReadUInt32();
+		uint packedVersion = binaryReader.ReadUInt32();
 		// The version is packed as one byte per part: 0x04010203 becomes 4.1.2.3.
-		Version version = new Version((int)(num6 >> 24), (int)((num6 >> 16) & 0xFF), (int)((num6 >> 8) & 0xFF), (int)(num6 & 0xFF));
+		Version version = new Version((int)(packedVersion >> 24), (int)((packedVersion >> 16) & 0xFF), (int)((packedVersion >> 8) & 0xFF), (int)(packedVersion & 0xFF));
 		binaryReader.ReadUInt64();
 		discoveryInstance.Dhcp = binaryReader.ReadByte() != 0;
-		byte b = binaryReader.ReadByte();
-		byte[] array = binaryReader.ReadBytes(16);
+		byte familyType = binaryReader.ReadByte();
+		byte[] address = binaryReader.ReadBytes(16);
 		// Only an IPv4 address (type 4) replaces the stored address, using the first 4 of the 16
 		// bytes.
-		if (b == 4)
+		if (familyType == 4)
 		{
-			discoveryInstance.Address = new IPAddress(array.Take(4).ToArray()).ToString();
+			discoveryInstance.Address = new IPAddress(address.Take(4).ToArray()).ToString();
 		}
 		binaryReader.ReadUInt32();
 		binaryReader.ReadByte();
@@ -278,30 +278,30 @@ internal class ClassicDiscoveryProto
 		discoveryInstance.AppVersion = version.ToString();
 		// -1 marks this record as classic, since it carries no HMI status.
 		discoveryInstance.HMIStatus = -1;
-		byte b2 = binaryReader.ReadByte();
+		byte propertiesCount = binaryReader.ReadByte();
 		// Properties come as count-prefixed name/value pairs, each with a 1-byte length. A
 		// truncated buffer throws EndOfStreamException.
-		for (int i = 0; i < b2; i++)
+		for (int i = 0; i < propertiesCount; i++)
 		{
-			GoDiscoveryProperty item = default(GoDiscoveryProperty);
-			byte count = binaryReader.ReadByte();
-			item.name = binaryReader.ReadChars(count);
-			byte count2 = binaryReader.ReadByte();
-			item.value = binaryReader.ReadChars(count2);
-			list.Add(item);
+			GoDiscoveryProperty property = default(GoDiscoveryProperty);
+			byte nameLength = binaryReader.ReadByte();
+			property.name = binaryReader.ReadChars(nameLength);
+			byte valueLength = binaryReader.ReadByte();
+			property.value = binaryReader.ReadChars(valueLength);
+			properties.Add(property);
 		}
-		GoDiscoveryProperty goDiscoveryProperty = list.FirstOrDefault((GoDiscoveryProperty p) => new string(p.name) == "Model");
-		if (goDiscoveryProperty.name != null)
+		GoDiscoveryProperty model = properties.FirstOrDefault((GoDiscoveryProperty p) => new string(p.name) == "Model");
+		if (model.name != null)
 		{
-			discoveryInstance.DeviceModel = new string(goDiscoveryProperty.value);
+			discoveryInstance.DeviceModel = new string(model.value);
 		}
 		// If OpMode is missing, its value is null, TryParse fails, and IsRemote is left unchanged.
-		if (!int.TryParse(new string(list.FirstOrDefault((GoDiscoveryProperty p) => new string(p.name) == "OpMode").value), out var result))
+		if (!int.TryParse(new string(properties.FirstOrDefault((GoDiscoveryProperty p) => new string(p.name) == "OpMode").value), out var opMode))
 		{
 			return;
 		}
 		// OpMode 3 (ACCELERATOR) marks the device as remote.
-		if (result == 3)
+		if (opMode == ACCELERATOR)
 		{
 			discoveryInstance.IsRemote = true;
 		}
@@ -316,8 +316,8 @@ internal class ClassicDiscoveryProto
 		ClassicBroadcastSetIpCommand classicBroadcastSetIpCommand = new ClassicBroadcastSetIpCommand
 		{
 			length = Marshal.SizeOf(typeof(ClassicBroadcastSetIpCommand)),
-			messageId = 2L,
-			signature = 88254418865484L,
+			messageId = ClassicDiscoveryCommandGetSetIP,
+			signature = ClassicBroadcastSignature,
 			serial = long.Parse(instance.SerialNumber),
 			isDhcp = (instance.Dhcp ? 1 : 0),
 			reserved0 = new byte[4],

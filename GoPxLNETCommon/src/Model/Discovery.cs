@@ -318,7 +318,7 @@ namespace GoPxLNETCommon.Model
         /// <summary>
         /// Must match ClassicDiscoveryProtocol.ClassicDiscoveryPort.
         /// </summary>
-        private const ushort ClassicReservedPort = 3220;
+        private const ushort ClassicReservedPort = ClassicDiscoveryProtocol.ClassicDiscoveryPort;
         private const int TimerInterval = 1000;
         private const int ClassicTimerInterval = 3000;
     }

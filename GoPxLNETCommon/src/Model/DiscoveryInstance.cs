@@ -127,17 +127,15 @@ public class DiscoveryInstance
     /// </summary>
     private static SizeF MeasureString(string text, Font font)
     {
-        SizeF result;
         using (Graphics graphics = Graphics.FromHwnd(IntPtr.Zero))
         {
             graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
-            result = graphics.MeasureString(text, font, int.MaxValue, StringFormat.GenericTypographic);
-            return result;
+            return graphics.MeasureString(text, font, int.MaxValue, StringFormat.GenericTypographic);
         }
     }
 
     /// <summary>
-    /// Keeps the first and last num3 characters around "..." when the AppId is wider than width.
+    /// Keeps the first and last keptCharacters characters around "..." when the AppId is wider than width.
     /// </summary>
     public string GetShortAppId(double width)
     {
@@ -146,19 +144,19 @@ public class DiscoveryInstance
         {
             return "";
         }
-        SizeF sizeF = MeasureString(text, SystemFonts.DefaultFont);
-        float width2 = MeasureString(text + "...", SystemFonts.DefaultFont).Width;
-        double num = width / (double)sizeF.Width;
-        double num2 = width / (double)width2;
+        SizeF textSize = MeasureString(text, SystemFonts.DefaultFont);
+        float ellipsizedWidth = MeasureString(text + "...", SystemFonts.DefaultFont).Width;
+        double fullFitRatio = width / textSize.Width;
+        double ellipsizedFitRatio = width / ellipsizedWidth;
         // Example: a 20-character id plus "..." at twice the width gives (23*0.5/2)-2 = 3 kept
         // characters on each side.
-        int num3 = ((width > 0.0) ? ((int)(((double)text.Length + 3.0) * num2 / 2.0) - 2) : text.Length);
-        num3 = Math.Max(0, num3);
+        int keptCharacters = ((width > 0.0) ? ((int)((text.Length + 3.0) * ellipsizedFitRatio / 2.0) - 2) : text.Length);
+        keptCharacters = Math.Max(0, keptCharacters);
         // Also truncates when width equals the full text width exactly. A width of 0 or less
         // keeps the whole text.
-        if (!(num > 1.0) && num3 < text.Length)
+        if (!(fullFitRatio > 1.0) && keptCharacters < text.Length)
         {
-            return text.Substring(0, num3) + "..." + text.Substring(text.Length - num3, num3);
+            return text.Substring(0, keptCharacters) + "..." + text.Substring(text.Length - keptCharacters, keptCharacters);
         }
         return text;
     }
@@ -178,15 +176,15 @@ public class DiscoveryInstance
                 // error.
                 return "Error: This IP address may have been automatically assigned" + Environment.NewLine + "due to an address conflict." + Environment.NewLine + "Reset the device to restore the original address.";
             }
-            if (MsgStatus == 1)
+            if (MsgStatus == (int)InstanceStatus.OK)
             {
                 result = Status;
             }
             else
             {
-                // -992 gets its own wording for truncated discovery fields; other codes add the
+                // Incomplete (-992) gets its own wording for truncated discovery fields; other codes add the
                 // status name and any error description.
-                result = ((MsgStatus != -992) ? ("Error " + MsgStatus + " (" + Status + ")" + ((ErrorDescription?.Length > 0) ? (": " + ErrorDescription) : "")) : string.Format("Error {0} (Discovery reply contains truncated field(s))", MsgStatus));
+                result = ((MsgStatus != (int)InstanceStatus.Incomplete) ? ("Error " + MsgStatus + " (" + Status + ")" + ((ErrorDescription?.Length > 0) ? (": " + ErrorDescription) : "")) : string.Format("Error {0} (Discovery reply contains truncated field(s))", MsgStatus));
             }
         }
         return result;

@@ -29,7 +29,7 @@ namespace GoPxLNETCommon.Model
 		public Byte[] Gateway;
 		public uint ControlPort;
 		public uint UpgradePort;
-		public uint HeathPort;
+		public uint HealthPort;
 		public uint DataPort;
 		public uint WebPort;
 	}
@@ -114,8 +114,8 @@ namespace GoPxLNETCommon.Model
 				Logger.Debug($"Saving support manifest file {_manifestFile}.");
 				using (var tw = new StreamWriter(_manifestFile))
 				{
-					var x = new XmlSerializer(GetType());
-					x.Serialize(tw, this);
+					var serializer = new XmlSerializer(GetType());
+					serializer.Serialize(tw, this);
 					tw.Flush();
 				}
 			}

@@ -44,7 +44,7 @@ internal class GoPxLDiscoveryProtocol
 		// Each broadcast starts a fresh round, so replies from earlier rounds are dropped before
 		// the new request goes out.
 		_gopxlInstances.Clear();
-		byte[] data = new Discovery.BroadcastHeader((ulong)Marshal.SizeOf(typeof(Discovery.BroadcastHeader)), 1uL, GoPxLBroadcastSignature).ToByteArray();
+		byte[] data = new Discovery.BroadcastHeader((ulong)Marshal.SizeOf(typeof(Discovery.BroadcastHeader)), GoPxLDiscoveryMessageDiscover, GoPxLBroadcastSignature).ToByteArray();
 		try
 		{
 			SendMessage(data, dynamicPort);
@@ -65,23 +65,23 @@ internal class GoPxLDiscoveryProtocol
 			Mask = instance.Mask,
 			Gateway = instance.Gateway
 		};
-		string text = JsonSerializer.Serialize(ipMessage);
+		string json = JsonSerializer.Serialize(ipMessage);
 		Discovery.BroadcastHeader broadcastHeader = new Discovery.BroadcastHeader
 		{
-			Length = (ulong)(Marshal.SizeOf(typeof(Discovery.BroadcastHeader)) + text.Length),
-			MessageId = 3uL,
+			Length = (ulong)(Marshal.SizeOf(typeof(Discovery.BroadcastHeader)) + json.Length),
+			MessageId = GoPxLDiscoveryMessageSetIP,
 			Signature = GoPxLBroadcastSignature
 		};
-		List<byte> list = new List<byte>();
+		List<byte> message = new List<byte>();
 		// The header is written field by field in machine byte order: Length, MessageId,
 		// Signature, 8 bytes each.
-		list.AddRange(BitConverter.GetBytes(broadcastHeader.Length));
-		list.AddRange(BitConverter.GetBytes(broadcastHeader.MessageId));
-		list.AddRange(BitConverter.GetBytes(broadcastHeader.Signature));
-		list.AddRange(Encoding.ASCII.GetBytes(text));
+		message.AddRange(BitConverter.GetBytes(broadcastHeader.Length));
+		message.AddRange(BitConverter.GetBytes(broadcastHeader.MessageId));
+		message.AddRange(BitConverter.GetBytes(broadcastHeader.Signature));
+		message.AddRange(Encoding.ASCII.GetBytes(json));
 		try
 		{
-			SendMessage(list.ToArray(), dynamicPort);
+			SendMessage(message.ToArray(), dynamicPort);
 		}
 		catch
 		{
@@ -92,7 +92,7 @@ internal class GoPxLDiscoveryProtocol
 	private void SendMessage(byte[] data, int dynamicPort)
 	{
 		UdpClient udpClient = null;
-		IPEndPoint remoteEP = new IPEndPoint(Defines.DiscoveryBroadcastAddress, 3320);
+		IPEndPoint remoteEP = new IPEndPoint(Defines.DiscoveryBroadcastAddress, GoPxLDiscoveryPort);
 		try
 		{
 			// Each usable local IPv4 address gets its own sender bound to it, so the broadcast
@@ -156,7 +156,7 @@ internal class GoPxLDiscoveryProtocol
 			return;
 		}
 		start += 8;
-		if (broadcastReplyHeader.MessageId == 4097)
+		if (broadcastReplyHeader.MessageId == GoPxLDiscoveryMessageAnnounce)
 		{
 			try
 			{
@@ -202,7 +202,7 @@ internal class GoPxLDiscoveryProtocol
 			// listeners.
 			udpClient.Client.ExclusiveAddressUse = false;
 			udpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, optionValue: true);
-			udpClient.Client.Bind(new IPEndPoint(IPAddress.Any, 3320));
+			udpClient.Client.Bind(new IPEndPoint(IPAddress.Any, GoPxLDiscoveryPort));
 			return udpClient;
 		}
 		catch (Exception ex)

@@ -66,11 +66,11 @@ namespace GoPxLNETCommon.View
             // Covers only the columns present now. Columns added later get no handler.
             foreach (var column in grid.Columns)
             {
-                ((INotifyPropertyChanged)column).PropertyChanged += (_, e) =>
+                ((INotifyPropertyChanged)column).PropertyChanged += (sender, e) =>
                 {
                     if (e.PropertyName != nameof(column.ActualWidth)) return;
                     
-                    var col = (GridViewColumn)_;
+                    var col = (GridViewColumn)sender;
                     const double min = MinimumColumnWidth;
                     // Setting Width changes ActualWidth and raises the event again. At 4 the check
                     // fails, so the handler does not loop.

@@ -39,7 +39,7 @@ internal struct ClassicDiscoveryGetIPReply {
   public byte[] Reserved3;
 
   [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
-  public byte[] Reserve4;
+  public byte[] Reserved4;
 }
 
 /// <summary>
