@@ -43,8 +43,8 @@ namespace GoPxLNETCommon.Model
 
                 // Logged only for information. A nonzero Disabled value does not stop the dump setup
                 // below.
-                var disabled = werKey.GetValue("Disabled") is int value && value != 0 ? "disabled" : "enabled";
-                Logger.Info("Windows Error Reporting is " + disabled + ".");
+                var werState = werKey.GetValue("Disabled") is int value && value != 0 ? "disabled" : "enabled";
+                Logger.Info("Windows Error Reporting is " + werState + ".");
 
                 var dumpsKey = werKey.OpenSubKey(DumpsKey,
                                                  RegistryKeyPermissionCheck.ReadWriteSubTree,
@@ -102,8 +102,8 @@ namespace GoPxLNETCommon.Model
                     return false;
                 }
 
-                var disabled = werKey.GetValue("Disabled") is int value && value != 0 ? "disabled" : "enabled";
-                Logger.Info("Windows Error Reporting is " + disabled + ".");
+                var werState = werKey.GetValue("Disabled") is int value && value != 0 ? "disabled" : "enabled";
+                Logger.Info("Windows Error Reporting is " + werState + ".");
 
                 using var dumpsKey = werKey.OpenSubKey(DumpsKey, false);
                 if (dumpsKey == null)

@@ -846,12 +846,10 @@ namespace GoPxLNETCommon.Model
             // virtual node.
             foreach (DirectoryInfo engineType in possibleEngineTypes)
             {
-                DirectoryInfo diEngineType = new DirectoryInfo(engineType.FullName);
-                DirectoryInfo[] possibleScanners = diEngineType.GetDirectories();
+                DirectoryInfo[] possibleScanners = engineType.GetDirectories();
                 foreach (DirectoryInfo possibleScanner in possibleScanners)
                 {
-                    DirectoryInfo diPossibleScanner = new DirectoryInfo(possibleScanner.FullName);
-                    DirectoryInfo[] possibleSensors = diPossibleScanner.GetDirectories();
+                    DirectoryInfo[] possibleSensors = possibleScanner.GetDirectories();
                     if (possibleSensors.Length == 0)
                     {
                         Logger.Warn("Scanner folder " + possibleScanner.FullName + " contains no sensor subfolders. Emulated sensors belonging to this scanner will be offline.");
@@ -1382,7 +1380,7 @@ namespace GoPxLNETCommon.Model
                         if (nextDiscoveryPortEnd > 0)
                         {
                             xml = xml.Remove(nextDiscoveryPortStart, nextDiscoveryPortEnd - nextDiscoveryPortStart);
-                            xml = xml.Insert(nextDiscoveryPortStart, 2020.ToString());
+                            xml = xml.Insert(nextDiscoveryPortStart, Defines.DefaultVirtualPort.ToString());
 
                             File.WriteAllText(supFileVirtualConfig, xml);
                         }
@@ -1422,12 +1420,10 @@ namespace GoPxLNETCommon.Model
         /// </summary>
         public static ImageSource ToImageSource(this Icon icon)
         {
-            ImageSource imageSource = Imaging.CreateBitmapSourceFromHIcon(
+            return Imaging.CreateBitmapSourceFromHIcon(
                 icon.Handle,
                 Int32Rect.Empty,
                 BitmapSizeOptions.FromEmptyOptions());
-
-            return imageSource;
         }
     }
 }

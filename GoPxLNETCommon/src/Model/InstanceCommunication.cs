@@ -229,8 +229,7 @@ namespace GoPxLNETCommon.Model
 				// update status
 				foreach (var (appId, _, updatedService) in _serviceQueue)
 				{
-					var applicationId = updatedService.AppConfig.ApplicationId;
-					if (applicationId != service.AppConfig.ApplicationId) continue;
+					if (updatedService.AppConfig.ApplicationId != service.AppConfig.ApplicationId) continue;
 					updatedService.Status = service.Status;
 					removeList.Add(appId);
 					updatedService.UpdatedProcessId = service.UpdatedProcessId;
