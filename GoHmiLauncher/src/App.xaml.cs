@@ -29,9 +29,9 @@ namespace GoHmiLauncher
             int? timer = null;
             if (startupEvent.Args.Length > 0)
             {
-                foreach (var startupArgs in startupEvent.Args)
+                foreach (var arg in startupEvent.Args)
                 {
-                    ParseArgument(startupArgs, ref multi, ref timer);
+                    ParseArgument(arg, ref multi, ref timer);
                 }
                 // Reassigning the configuration makes NLog reload its targets once the arguments
                 // are parsed.
@@ -42,8 +42,8 @@ namespace GoHmiLauncher
             {
                 // A "Global\" mutex named after the assembly GUID allows one copy per machine,
                 // across all sessions, unless "multi:true" was given.
-                var multiMutexName = "Global\\" + Assembly.GetExecutingAssembly().GetCustomAttribute<GuidAttribute>().Value;
-                _appMutex = new Mutex(false, multiMutexName, out var createdNew);
+                var mutexID = "Global\\" + Assembly.GetExecutingAssembly().GetCustomAttribute<GuidAttribute>().Value;
+                _appMutex = new Mutex(false, mutexID, out var createdNew);
                 if (!createdNew)
                 {
                     // Shutdown only queues the exit, so the handler must still return here; OnExit

@@ -145,22 +145,21 @@ namespace GoPxLDiscovery
             }
             else
             {
-                bool result;
                 int idx = arg.IndexOf("timer:", StringComparison.OrdinalIgnoreCase);
                 // 6 is the length of "timer:", so "--timer:500" gives 500. A non-integer value
                 // falls through to the setipwait check.
-                if (idx >= 0 && (result = int.TryParse(arg.Substring(idx + 6), out int val)))
+                if (idx >= 0 && int.TryParse(arg.Substring(idx + 6), out int timerValue))
                 {
-                    timer = val;
+                    timer = timerValue;
                 }
                 else
                 {
                     idx = arg.IndexOf("setipwait:", StringComparison.OrdinalIgnoreCase);
                     // 10 is the length of "setipwait:", so "setipwait:30" gives 30. Unparsable
                     // values are silently ignored.
-                    if (idx >= 0 && (result = int.TryParse(arg.Substring(idx + 10), out int val2)))
+                    if (idx >= 0 && int.TryParse(arg.Substring(idx + 10), out int ipWaitValue))
                     {
-                        ipTimer = val2;
+                        ipTimer = ipWaitValue;
                     }
                 }
             }

@@ -95,7 +95,7 @@ namespace GoHmiLauncher.ViewModel
 
         private ObservableCollection<InstanceItem> _instances;
         private InstanceItem _selectedInstance;
-        private string _previousSelectedInstance;
+        private string _previousSelectedAppId;
         private Timer _discoveryTimer;
         private bool _autoRefresh;
         private bool _isDiscovering;
@@ -198,7 +198,7 @@ namespace GoHmiLauncher.ViewModel
                     _selectedInstance.Instance.OriginalInstance = null;
                     // The AppId is remembered so the same instance stays selected after the list
                     // is rebuilt.
-                    _previousSelectedInstance = _selectedInstance.AppId;
+                    _previousSelectedAppId = _selectedInstance.AppId;
                 }
                 UpdateControls();
                 OnPropertyChanged("CanLaunchHmi");
@@ -411,7 +411,7 @@ namespace GoHmiLauncher.ViewModel
                     Instances.Add(new InstanceItem(instance, false, tooltip));
                 }
                 // Falls back to the first row when the previously selected instance has vanished.
-                var previousItem = Instances.FirstOrDefault(item => item.AppId == _previousSelectedInstance);
+                var previousItem = Instances.FirstOrDefault(item => item.AppId == _previousSelectedAppId);
                 SelectedInstanceItem = previousItem ?? (Instances.Count > 0 ? Instances[0] : null);
             }
 

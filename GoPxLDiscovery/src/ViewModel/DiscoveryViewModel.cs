@@ -96,7 +96,7 @@ namespace GoPxLDiscovery.ViewModel
         private ObservableCollection<InstanceItem> _instances;
 
         private InstanceItem _selectedInstance;
-        private string _previousSelectedInstance;
+        private string _previousSelectedAppId;
         private Timer _discoveryTimer;
        
         private bool _autoRefresh;
@@ -451,7 +451,7 @@ namespace GoPxLDiscovery.ViewModel
                     // The new selection starts without a snapshot. Its AppId is remembered so
                     // RefreshInstances can reselect it after a rebuild.
                     _selectedInstance.Instance.OriginalInstance = null;
-                    _previousSelectedInstance = _selectedInstance.AppId;
+                    _previousSelectedAppId = _selectedInstance.AppId;
                 }
                 // The editors must hold the new instance's values before UpdateControls
                 // re-evaluates CanApply and CanEdit.
@@ -976,7 +976,7 @@ namespace GoPxLDiscovery.ViewModel
                 
                 // Reselect the previous instance by AppId, or fall back to the first row. While
                 // editing, the selection is left alone.
-                var selectedInstance = Instances.FirstOrDefault(item => item.AppId == _previousSelectedInstance);
+                var selectedInstance = Instances.FirstOrDefault(item => item.AppId == _previousSelectedAppId);
                 if (!Editing)
                     SelectedInstanceItem = selectedInstance ?? (Instances.Count > 0 ? Instances[0] : null);
             }
