@@ -36,7 +36,7 @@ namespace GoPxLEmulator.ViewModel
         private readonly IEmulatorHost _host;
         private readonly EmulationControl _emulationControl;
         private SplashViewModel _splash;
-        private InfoViewModel _infoView;
+        private InfoViewModel _infoViewModel;
         private readonly StudioAppCfg _appCfgFile;
         private Timer _statusTimer;
         private ObservableCollection<EmulationInstance> _instances;
@@ -101,7 +101,7 @@ namespace GoPxLEmulator.ViewModel
 
         public event CompletedHandler Completed;
 
-        public bool Emulate(bool restart = false, int webPort = 8900, int basePort = 4400)
+        public bool Emulate(bool restart = false, int webPort = Defines.DefaultEmulationWebPort, int basePort = Defines.EmulationBasePort)
         {
             _starting = true;
             _instances.Clear();
@@ -157,12 +157,12 @@ namespace GoPxLEmulator.ViewModel
                 // Check port availability
                 while (_host.IsPortUsed(webPort))
                 {
-                    webPort += 20;
+                    webPort += Defines.PortOffset;
                 }
 
                 while (_host.IsPortUsed(basePort))
                 {
-                    basePort += 20;
+                    basePort += Defines.PortOffset;
                 }
 
                 // Ports are reserved with the host before extraction so another emulation started
@@ -285,7 +285,7 @@ namespace GoPxLEmulator.ViewModel
                 _appCfgFile.SaveAppConfig(_instance, appCfgFullFilename);
                 StudioAppCfg.EnableLogging(appCfgFullFilename);
 
-                _homeAddress = $"http://127.0.0.1:{_instance?.AppConfig.WebPort ?? 8900}/";
+                _homeAddress = $"http://127.0.0.1:{_instance?.AppConfig.WebPort ?? Defines.DefaultEmulationWebPort}/";
                 IpAddress = _homeAddress;
 
                 // Polls quickly during startup so the wait loops below see status changes. After
@@ -319,8 +319,7 @@ namespace GoPxLEmulator.ViewModel
                 }
 
                 splash.ProgressValue = 80;
-                var message = "Loading replay data." + (showProgress ? Environment.NewLine + "This may take a long time." : "");
-                splash.ProgressStatus = message;
+                splash.ProgressStatus = "Loading replay data." + (showProgress ? Environment.NewLine + "This may take a long time." : "");
 
                 if (!WaitDataLoadCompletion(ref errorDescription))
                 {
@@ -367,8 +366,8 @@ namespace GoPxLEmulator.ViewModel
 
             DispatcherInvoke(() =>
             {
-                _infoView?.Close();
-                _infoView = null;
+                _infoViewModel?.Close();
+                _infoViewModel = null;
                 _splash?.Close();
                 _splash = null;
             });
@@ -544,12 +543,12 @@ namespace GoPxLEmulator.ViewModel
 
             _view.InfoEvent += (sender, e) =>
             {
-                if (_infoView == null)
+                if (_infoViewModel == null)
                 {
-                    _infoView = new InfoViewModel();
+                    _infoViewModel = new InfoViewModel();
                 }
 
-                _infoView.ShowInfoWindow(_instance);
+                _infoViewModel.ShowInfoWindow(_instance);
             };
 
             _view.WebViewSourceChangeEvent += (sender, e) =>
@@ -640,8 +639,8 @@ namespace GoPxLEmulator.ViewModel
                 Logger.Info("Restarting emulation.");
                 // The current ports are read before CloseEmulation empties the list, so the
                 // restart asks for the same ports. Otherwise it falls back to the defaults.
-                var webPort = (_instances.Count == 1) ? _instances[0].AppConfig.WebPort : 8900;
-                var basePort = (_instances.Count == 1) ? _instances[0].AppConfig.ControlPort : 4400;
+                var webPort = (_instances.Count == 1) ? _instances[0].AppConfig.WebPort : Defines.DefaultEmulationWebPort;
+                var basePort = (_instances.Count == 1) ? _instances[0].AppConfig.ControlPort : Defines.EmulationBasePort;
                 CloseEmulation();
                 // Gives the old process time to release its ports before Emulate checks them
                 // again.
@@ -988,7 +987,7 @@ namespace GoPxLEmulator.ViewModel
                 // Without a splash window there is no owner for the message, so startup errors
                 // after the splash closes are only logged.
                 if (_splash == null) return;
-                MessageBox.Show((Window) _splash.View, message, "Error", MessageBoxButton.OK,
+                MessageBox.Show(_splash.View, message, "Error", MessageBoxButton.OK,
                     MessageBoxImage.Hand);
             });
 
@@ -1014,7 +1013,7 @@ namespace GoPxLEmulator.ViewModel
                 // Warnings are shown only while the splash window is open and serves as their
                 // owner.
                 if (_splash == null) return;
-                MessageBox.Show((Window) _splash.View, message, "Warning", MessageBoxButton.OK,
+                MessageBox.Show(_splash.View, message, "Warning", MessageBoxButton.OK,
                     MessageBoxImage.Exclamation);
             });
         }
