@@ -101,17 +101,17 @@ namespace FenroVel
 
             // An expand level of 1 asks for the jobs node with its direct fields, which include
             // "loadedJob".
-            var jobType = new JObject
+            var readArgs = new JObject
             {
                 ["expandLevel"] = 1
             };
 
-            var jobResponse = _client.Read(JOBS_PATH, null, jobType);
-            var jobResult = jobResponse.GetResponse(REST_COMMAND_TIMEOUT_MSEC).Payload["loadedJob"].Value<string>();
+            var jobRequest = _client.Read(JOBS_PATH, null, readArgs);
+            var loadedJobName = jobRequest.GetResponse(REST_COMMAND_TIMEOUT_MSEC).Payload["loadedJob"].Value<string>();
 
             // The comparison is ordinal and case-sensitive, so a name differing only in case still
             // triggers a load.
-            if (jobResult != JobNameInput)
+            if (loadedJobName != JobNameInput)
             {
                 ChangeJob(JobNameInput);
             }

@@ -142,26 +142,26 @@ namespace ThirdPartyCameras.GoPxL
                 switch (gdpDataMsgs[0].Type)
                 {
                     case MessageType.SurfaceRasterUniform:
-                        BuildUniformSurface(ref container, gdpDataMsgs, out bool hasIntensity1);
+                        BuildUniformSurface(ref container, gdpDataMsgs, out bool surfaceHasIntensity);
                         componentTypes.Add(ComponentTypeConstants.Range);
-                        if (hasIntensity1)
+                        if (surfaceHasIntensity)
                         {
                             componentTypes.Add(ComponentTypeConstants.IntensityImage);
                         }
                         break;
                     case MessageType.ProfileRasterUniform:
-                        BuildUniformProfile(ref container, gdpDataMsgs, out bool hasIntensity2);
+                        BuildUniformProfile(ref container, gdpDataMsgs, out bool profileHasIntensity);
                         componentTypes.Add(ComponentTypeConstants.Range);
-                        if (hasIntensity2)
+                        if (profileHasIntensity)
                         {
                             componentTypes.Add(ComponentTypeConstants.IntensityImage);
                         }
                         break;
                     case MessageType.ProfilePointCloud:
                     case MessageType.SurfacePointCloud:
-                        BuildPointCloud(ref container, gdpDataMsgs, out bool hasIntensity3);
+                        BuildPointCloud(ref container, gdpDataMsgs, out bool pointCloudHasIntensity);
                         componentTypes.Add(ComponentTypeConstants.Range);
-                        if (hasIntensity3)
+                        if (pointCloudHasIntensity)
                         {
                             componentTypes.Add(ComponentTypeConstants.IntensityImage);
                         }
@@ -205,15 +205,15 @@ namespace ThirdPartyCameras.GoPxL
         }
 
         // Just a helper to copy parameters instead of nullable parameters
-        private void GetSurfaceCalibrationParameters(GoGdpSurfaceBase profileMsg, out double outOffsetX, out double outOffsetY, out double outOffsetZ, out double outScaleX, out double outScaleY, out double outScaleZ)
+        private void GetSurfaceCalibrationParameters(GoGdpSurfaceBase surfaceMsg, out double outOffsetX, out double outOffsetY, out double outOffsetZ, out double outScaleX, out double outScaleY, out double outScaleZ)
         {
-            outOffsetX = profileMsg.Offset.X;
-            outOffsetY = profileMsg.Offset.Y;
-            outOffsetZ = profileMsg.Offset.Z;
+            outOffsetX = surfaceMsg.Offset.X;
+            outOffsetY = surfaceMsg.Offset.Y;
+            outOffsetZ = surfaceMsg.Offset.Z;
 
-            outScaleX = profileMsg.Resolution.X;
-            outScaleY = profileMsg.Resolution.Y;
-            outScaleZ = profileMsg.Resolution.Z;
+            outScaleX = surfaceMsg.Resolution.X;
+            outScaleY = surfaceMsg.Resolution.Y;
+            outScaleZ = surfaceMsg.Resolution.Z;
         }
 
         /// <summary>
@@ -398,49 +398,49 @@ namespace ThirdPartyCameras.GoPxL
             hasIntensity = false;
             foreach (GoGdpMsg msg in profileMsgs)
             {
-                GoGdpProfileUniform sMsg = (GoGdpProfileUniform)msg;
-                totalWidth += sMsg.Width;
-                hasIntensity |= sMsg.Intensities != null;
+                GoGdpProfileUniform pMsg = (GoGdpProfileUniform)msg;
+                totalWidth += pMsg.Width;
+                hasIntensity |= pMsg.Intensities != null;
             }
             GetProfileCalibrationParameters(profileMsgs, out double offsetX, out double offsetZ, out double scaleX, out double scaleZ);
 
             // The X band holds the point index 0..N-1. This makes X in calibrated units equal
             // offsetX + index * scaleX. The short counter limits this to widths up to
             // short.MaxValue.
-            short[] rangeOutput0 = new short[totalWidth];
+            short[] outputX = new short[totalWidth];
 
             for (short w = 0; w < totalWidth; w++)
             {
-                rangeOutput0[w] = w;
+                outputX[w] = w;
             }
 
             short[] outputProfile = new short[totalWidth];
-            byte[] intesityOutput = hasIntensity ? new byte[totalWidth] : null;
-            uint rowCount = 0;
+            byte[] intensityOutput = hasIntensity ? new byte[totalWidth] : null;
+            uint pointIndex = 0;
 
             foreach (GoGdpMsg msg in profileMsgs)
             {
-                GoGdpProfileUniform sMsg = (GoGdpProfileUniform)msg;
+                GoGdpProfileUniform pMsg = (GoGdpProfileUniform)msg;
 
                 // This is the same per-part Z shift as for surfaces. Here the parts are joined end
                 // to end along X instead of stacked.
-                short offsetFix = (short)((offsetZ - sMsg.Offset.Z) / scaleZ);
+                short offsetFix = (short)((offsetZ - pMsg.Offset.Z) / scaleZ);
 
-                for (int w = 0; w < sMsg.Width; w++)
+                for (int w = 0; w < pMsg.Width; w++)
                 {
-                    outputProfile[rowCount] = sMsg.Ranges[w];
+                    outputProfile[pointIndex] = pMsg.Ranges[w];
 
-                    if (outputProfile[rowCount] != InvalidRangeValue)
+                    if (outputProfile[pointIndex] != InvalidRangeValue)
                     {
-                        outputProfile[rowCount] += offsetFix;
+                        outputProfile[pointIndex] += offsetFix;
                     }
 
                     if (hasIntensity)
                     {
-                        intesityOutput[rowCount] = sMsg.Intensities[w];
+                        intensityOutput[pointIndex] = pMsg.Intensities[w];
                     }
 
-                    rowCount++;
+                    pointIndex++;
                 }
             }
 
@@ -448,7 +448,7 @@ namespace ThirdPartyCameras.GoPxL
                                                                                        component.OutputMode == Representation3DConstants.XYZ);
 
             container.AllocComponent(rangeComponent, 3, (int)totalWidth, 1, Matrox.DesignAssistant.Core.CommonTypes.Image.ImageTypeConstants.Monochrome, 2820L, true);
-            MbufPut(container.Range.Bands.Red.ID, rangeOutput0);
+            MbufPut(container.Range.Bands.Red.ID, outputX);
             // A profile has no Y, so the Y band is all zeros, and the calibration below uses a Y
             // offset of 0 and a Y scale of 1.
             container.Range.Bands.Green.Clear(0.0);
@@ -459,7 +459,7 @@ namespace ThirdPartyCameras.GoPxL
             {
                 ComponentInfo intensityComponent = _availableComponentInfos.Find(component => component.ComponentType == ComponentTypeConstants.IntensityImage);
                 container.AllocComponent(intensityComponent, 1, (int)totalWidth, 1, Matrox.DesignAssistant.Core.CommonTypes.Image.ImageTypeConstants.Grayscale, 4L, true);
-                MbufPut(container.Intensity.ID, intesityOutput);
+                MbufPut(container.Intensity.ID, intensityOutput);
             }
         }
 
@@ -487,7 +487,7 @@ namespace ThirdPartyCameras.GoPxL
 
             if (msgs[0] is GoGdpSurfacePointCloud)
             {
-                GoGdpSurfacePointCloud sMsg = (GoGdpSurfacePointCloud)msgs[0] as GoGdpSurfacePointCloud;
+                GoGdpSurfacePointCloud sMsg = (GoGdpSurfacePointCloud)msgs[0];
                 width = sMsg.Width;
                 height = sMsg.Length;
                 var points = sMsg.Ranges.Cast<GoPoint3d16s>().ToArray();
@@ -505,7 +505,7 @@ namespace ThirdPartyCameras.GoPxL
             }
             else if (msgs[0] is GoGdpProfilePointCloud)
             {
-                GoGdpProfilePointCloud pMsg = (GoGdpProfilePointCloud)msgs[0] as GoGdpProfilePointCloud;
+                GoGdpProfilePointCloud pMsg = (GoGdpProfilePointCloud)msgs[0];
                 width = pMsg.Width;
                 height = 1;
                 var points = pMsg.Ranges.Cast<GoPoint16s>().ToArray();
@@ -610,7 +610,7 @@ namespace ThirdPartyCameras.GoPxL
                 // or before it. For example, with y = 3, new 0.1 and old 0.2, v = 0.3 and y1 = 1.
                 // Then x1 = 0.2 and x2 = 0.4, so the weight is 0.5.
                 double v = (double)y * newYResolution;
-                y1 = (int)((double)(v) / oldYResolution);
+                y1 = (int)(v / oldYResolution);
                 // The last source row is clamped. Past the end, y2 equals y1, and xDiff is set to
                 // 1 to avoid a divide by zero.
                 y1 = y1 >= image.GetLength(0)? (image.GetLength(0) - 1):y1;
@@ -647,25 +647,25 @@ namespace ThirdPartyCameras.GoPxL
                     }
 
                     double resampledValue;
-                    double resampledIntenstyValue;
+                    double resampledIntensityValue;
 
                     // If either neighbor is invalid, the output is invalid. This keeps invalid
                     // points from being blended into valid heights.
                     if (zVal1 != InvalidRangeValue && zVal2 != InvalidRangeValue)
                     {
                         resampledValue = ((zVal2 - zVal1) * (v - x1)) / xDiff + zVal1;
-                        resampledIntenstyValue = hasIntensity? ((intensity2 - intensity1) * (v - x1)) / xDiff + intensity1:0;
+                        resampledIntensityValue = hasIntensity? ((intensity2 - intensity1) * (v - x1)) / xDiff + intensity1:0;
                     }
                     else
                     {
                         resampledValue = InvalidRangeValue;
-                        resampledIntenstyValue = InvalidRangeValue;
+                        resampledIntensityValue = InvalidRangeValue;
                     }
 
                     resampledImage[y, x] = (short)resampledValue;
                     if (hasIntensity)
                     {
-                        resampledIntensity[y, x] = (byte)resampledIntenstyValue;
+                        resampledIntensity[y, x] = (byte)resampledIntensityValue;
                     }
                 }
             }
@@ -710,7 +710,7 @@ namespace ThirdPartyCameras.GoPxL
 
                     // v1 is the source column at or before the output position v. v2 is the next
                     // column, or v1 again at the right edge.
-                    v1 = (int)((double)v / (double)oldXResolution);
+                    v1 = (int)(v / oldXResolution);
                     v1 = v1 >= image.GetLength(1)? (image.GetLength(1) - 1):v1;
                     v2 = (v1 + 1) >= image.GetLength(1)? v1:v1 + 1;
                     x1 = v1 * oldXResolution;
