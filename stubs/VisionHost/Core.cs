@@ -1,5 +1,5 @@
 // Stand-in for the vision host's common types, message log and logger: only the members the
-// camera (003) and job-change step (005/006) plug-ins use.
+// camera and job-change step plug-ins use.
 using System;
 using Matrox.DesignAssistant.Core.Platforms.ThirdPartyCamera.Settings;
 
