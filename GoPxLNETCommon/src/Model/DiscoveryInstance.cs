@@ -135,7 +135,8 @@ public class DiscoveryInstance
     }
 
     /// <summary>
-    /// Keeps the first and last keptCharacters characters around "..." when the AppId is wider than width.
+    /// Keeps keptCharacters characters from each end around "..." when the AppId is wider than
+    /// width.
     /// </summary>
     public string GetShortAppId(double width)
     {
@@ -182,8 +183,8 @@ public class DiscoveryInstance
             }
             else
             {
-                // Incomplete (-992) gets its own wording for truncated discovery fields; other codes add the
-                // status name and any error description.
+                // Incomplete (-992) gets its own wording for truncated discovery fields; other codes
+                // add the status name and any error description.
                 result = ((MsgStatus != (int)InstanceStatus.Incomplete) ? ("Error " + MsgStatus + " (" + Status + ")" + ((ErrorDescription?.Length > 0) ? (": " + ErrorDescription) : "")) : string.Format("Error {0} (Discovery reply contains truncated field(s))", MsgStatus));
             }
         }
