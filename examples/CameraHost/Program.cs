@@ -49,8 +49,17 @@ namespace CameraHost
                 project.PlatformConfiguration.Cameras["PhysicalCamera1"] = new Camera { Resource = camera };
                 var step = new JobChangeStep { Context = new StepContext { Project = project } };
                 step.SetInputValue("JobNameInput", jobName);
-                step.Execute();
-                Console.WriteLine($"JobChangeStep ran with job '{jobName}'.");
+                try
+                {
+                    step.Execute();
+                    Console.WriteLine($"JobChangeStep ran with job '{jobName}'.");
+                }
+                catch (Exception ex)
+                {
+                    // A host reports a failed step and goes on; the example ends with a non-zero exit code.
+                    Console.WriteLine($"JobChangeStep failed with job '{jobName}': {ex.Message}");
+                    Environment.ExitCode = 1;
+                }
             }
             finally
             {
